@@ -1,36 +1,18 @@
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using EVRARO.Base;
-using AVec = EVRARO.Base.Vec;
-using ANum = EVRARO.Base.Num;
-using AStr = EVRARO.Base.Str;
-using AJson = EVRARO.Base.Json;
 
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Immutable;
-using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
-using System.IO.Hashing;
-using System.IO.Packaging;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Mail;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Threading.Channels;
-using ADispatcher = EVRARO.Base.AppDispatcher;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
-using ATimer = EVRARO.Base.AppTimer;
-using WColor = System.Windows.Media.Color;
-using Num = System.Globalization.NumberStyles;
 
 namespace EVRARO.Shot;
 

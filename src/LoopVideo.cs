@@ -1,33 +1,15 @@
-using EVRARO.Base;
-using AVec = EVRARO.Base.Vec;
-using ANum = EVRARO.Base.Num;
-using AStr = EVRARO.Base.Str;
-using AJson = EVRARO.Base.Json;
 
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Immutable;
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
-using System.IO.Compression;
-using System.IO.Hashing;
-using System.IO.Packaging;
-using System.Net.Http;
-using System.Net.Mail;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Threading.Channels;
-using ADispatcher = EVRARO.Base.AppDispatcher;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using ATimer = EVRARO.Base.AppTimer;
-using WBrush = System.Windows.Media.Brush;
-using WColor = System.Windows.Media.Color;
 
 namespace EVRARO.Shot;
 

@@ -1,4 +1,3 @@
-using EVRARO.Media;
 using System.Collections.Immutable;
 
 namespace EVRARO.Shot;

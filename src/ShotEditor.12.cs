@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Windows;
 using System.Windows.Input;
-using EVRARO.Media;
 
 namespace EVRARO.Shot {
 	public sealed partial class ShotEditor {

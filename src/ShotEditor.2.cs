@@ -7,8 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
-using WriteableBitmap = System.Windows.Media.Imaging.WriteableBitmap;
-using EVRARO.Media;
 
 namespace EVRARO.Shot;
 

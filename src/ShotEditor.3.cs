@@ -1,6 +1,4 @@
 using System.Collections.Immutable;
-using AX.Ui;
-using AX.Media;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,4 +1,3 @@
-using EVRARO.Media;
 using System.Collections.Immutable;
 using System.Globalization;
 using System.Linq;

@@ -254,10 +254,9 @@ public static class ShotEdits
         return Replace(scene, scene.Elements.Where(e => e.GroupIds.Length > 0 && outer.Contains(e.GroupIds[^1]))
             .Select(e =>
             {
-                // A with-expression copy lets GroupIds be set on the new copy without changing the
+                // A with-expression copy sets GroupIds on the new copy without changing the
                 // original.
-                var next = e with { };
-                next.GroupIds = e.GroupIds.RemoveAt(e.GroupIds.Length - 1);
+                var next = e with { GroupIds = e.GroupIds.RemoveAt(e.GroupIds.Length - 1) };
                 return next.Touched();
             }));
     }
@@ -377,13 +376,12 @@ public static class ShotEdits
         var added = sources.Select(e =>
         {
             var next = e with { Id = idMap[e.Id], X = e.X + offset.X, Y = e.Y + offset.Y };
-            next.GroupIds = [.. e.GroupIds.Select(g => groupMap[g])];
+            next = next with { GroupIds = [.. e.GroupIds.Select(g => groupMap[g])] };
             // A copy whose container was not copied loses its container instead of pointing into
             // the original.
-            next.ContainerId = e.ContainerId != null && idMap.TryGetValue(e.ContainerId, out var g2) ? g2 : null;
+            next = next with { ContainerId = e.ContainerId != null && idMap.TryGetValue(e.ContainerId, out var g2) ? g2 : null };
             // A seed of its own, and a fresh version.
-            next.Seed = e.Seed + 7919;
-            next.Version = 1;
+            next = next with { Seed = e.Seed + 7919, Version = 1 };
             return ShotLayers.WithTag(next,
                 e.ContainerId == null ? layerMap[ShotLayers.Tag(e) ?? e.Id] : null);
         }).ToList();

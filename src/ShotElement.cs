@@ -26,7 +26,7 @@ public sealed record ShotElement
 
     public ShotStyle Style { get; init; } = new();
 
-    /// <summary>선형 요소와 <see cref="ShotKind.Drawing"/> 의 형태.</summary>
+    /// <summary>선형 요소와 <see cref="ShotKind.Freedraw"/> 의 형태.</summary>
     public ImmutableArray<Vec2> Points { get; init; } = ImmutableArray<Vec2>.Empty;
 
     /// <summary><see cref="Points"/> 와 같은 개수이거나 비운다. 0..1.</summary>
@@ -52,7 +52,7 @@ public sealed record ShotElement
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public bool Hidden { get; init; }
 
-    /// <summary><see cref="ShotKind.Image"/>의 그림이 <see cref="ShotDocument.Files"/>로 ID 참조되는 곳.</summary>
+    /// <summary><see cref="ShotKind.Image"/>의 그림이 <see cref="ShotScene.Files"/>로 ID 참조되는 곳.</summary>
     public string? FileId { get; init; }
 
     /// <summary>
@@ -92,7 +92,7 @@ public sealed record ShotElement
     public Dictionary<string, JsonElement>? Extra { get; init; }
 
     [JsonIgnore]
-    public bool IsLinear => Kind is ShotKind.Line or ShotKind.Arrow or ShotKind.Drawing or ShotKind.Highlighter;
+    public bool IsLinear => Kind is ShotKind.Line or ShotKind.Arrow or ShotKind.Freedraw or ShotKind.Highlighter;
     [JsonIgnore]
     public bool IsText => Kind == ShotKind.Text;
     /// <summary>글상자의 글자가 칸을 넘으면 옆으로 늘리는가. 기본 켬 — 이걸 끌 때만 <see cref="Extra"/>에 적는다.</summary>

@@ -255,7 +255,7 @@ public static class ShotGeometry
     }
 
     public static bool HasHeads(ShotElement e) =>
-        e.Kind == ShotKind.Arrow || (e.Kind == ShotKind.Line && (e.Style.StartHead != ShotHead.None || e.Style.EndHead != ShotHead.None));
+        e.Kind == ShotKind.Arrow || (e.Kind == ShotKind.Line && (e.Style.StartHead != ShotArrowhead.None || e.Style.EndHead != ShotArrowhead.None));
 
     // How far a head sticks out along the tip segment, at most half the line's length.
     public static double ArrowHeadLength(ShotElement e)

@@ -9,4 +9,5 @@ public enum TreeSort
     Date,
     Size,
     Kind,
+    HandOrder,
 }
