@@ -302,6 +302,9 @@ public static class FolderRows
             sorted.Sort((x, y) => fileOrder(x.File, y.File));
             return sorted;
         }
+        // A reversed hand order is a real sort: the hand order's comparison, flipped below. A folder
+        // entry goes to it as a FileInfo of its path, which only carries the name.
+        var hand = view.Sort == TreeSort.HandOrder ? HandOrder(node, state) : null;
         // The keys are read once per entry, not on every comparison.
         var keyed = entries.Select(e => (e, Time: ItemTime(e), Size: e.File?.Length ?? e.Folder.DeepCount,
             Kind: e.File?.Extension.ToLowerInvariant() ?? "")).ToList();
@@ -312,6 +315,7 @@ public static class FolderRows
                 TreeSort.Date => a.Time.CompareTo(b.Time),
                 TreeSort.Size => a.Size.CompareTo(b.Size),
                 TreeSort.Kind => string.CompareOrdinal(a.Kind, b.Kind),
+                TreeSort.HandOrder => hand!(a.e.File ?? new FileInfo(a.e.Folder.FullPath), b.e.File ?? new FileInfo(b.e.Folder.FullPath)),
                 _ => NaturalComparer.Instance.Compare(a.e.Name, b.e.Name),
             };
             // Descending flips the chosen key only; ties fall back to the name in ascending order.

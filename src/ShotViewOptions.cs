@@ -201,7 +201,7 @@ public sealed record ShotViewOptions
         => double.IsFinite(size) ? Math.Clamp(Math.Round(size), MinList, MaxList) : MinList;
 
     /// <summary>Whether the toolbar's size slider has anything to tune – the tile and list modes.</summary>
-    public bool Sizable => Mode is ShotViewMode.Tile or ShotViewMode.List;
+    public bool Sizable => Mode is ShotViewMode.Tiles or ShotViewMode.List;
 
     /// <summary><c>(low, high, value)</c> for the mode's size axis.</summary>
     public (double Low, double High, double Value) SizeRange
