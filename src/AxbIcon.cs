@@ -13,6 +13,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
+using WColor = System.Windows.Media.Color;
 
 namespace EVRARO.Shot;
 

@@ -16,8 +16,8 @@ public sealed class PaintContext
 
     internal (string Id, int Level, BitmapSource Image)? Fresh;
     internal readonly Dictionary<string, (string Id, BitmapSource Image)> Held = [];
-    internal readonly Dictionary<string, (ShotEffect Effect, double Zoom, Box Crop, long Run,
-                                          ImageSource Image)>
+    internal readonly Dictionary<string, (ShotEffect Effect, double Strength, Box Area, long Stamp,
+                                          ImageSource Source)>
         Effects = [];
 
     public PaintContext(BitmapSource baseImage, ShotScene scene)

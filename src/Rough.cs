@@ -12,10 +12,10 @@ public static class Rough
    /// </summary>
    public static void StrokeOutline(DrawingContext dc, ShotElement e, Geometry outline)
    {
-      var pen = ShotPainter.StrokePen(e.Style, rough: true);
+      var pen = ShotPainter.StrokePen(e.Style, roundCaps: true);
       var random = new RoughRng(e.Seed);
 
-      if (e.Kind == ShotKind.Diamond || (e.Kind == ShotKind.Rect && e.Style.Edges == ShotEdges.Sharp))
+      if (e.Kind == ShotKind.Diamond || (e.Kind == ShotKind.Rectangle && e.Style.Edges == ShotEdges.Sharp))
       {
          var corners = Corners(outline);
 
@@ -34,7 +34,7 @@ public static class Rough
    /// <summary>Strokes a polyline or a polygon, each point jittered; <paramref name="curved"/> rounds it through the points.</summary>
    public static void StrokePath(DrawingContext dc, ShotElement e, IReadOnlyList<Vec2> points, bool curved)
    {
-      var pen = ShotPainter.StrokePen(e.Style, rough: true);
+      var pen = ShotPainter.StrokePen(e.Style, roundCaps: true);
       var random = new RoughRng(e.Seed);
 
       if (!curved || points.Count < 3)
@@ -60,7 +60,7 @@ public static class Rough
       // Hatch strokes take the fill colour at half the outline width, never under 0.5, and always
       // solid.
       var ink = style with { Stroke = style.Fill, StrokeWidth = Math.Max(0.5, style.StrokeWidth / 2), StrokeStyle = ShotStrokeStyle.Solid };
-      var pen = ShotPainter.StrokePen(ink, rough: true);
+      var pen = ShotPainter.StrokePen(ink, roundCaps: true);
       double gap = Math.Max(4, style.StrokeWidth * 4);
 
       dc.PushClip(outline);

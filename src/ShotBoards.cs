@@ -369,7 +369,7 @@ public static class ShotBoards
 
     /// <summary>보드의 그림 · 픽셀 수를 <see cref="MaxPreviewPixels"/> 안으로 줄인다</summary>
     public static BitmapSource Preview(ShotScene scene) =>
-        ShotPainter.Render(scene, max: ShotPainter.FitScale(scene.Frame, MaxPreviewPixels));
+        ShotPainter.Render(scene, null, scale: ShotPainter.FitScale(scene.Frame, MaxPreviewPixels));
 
     /// <summary>보드를 .axb로 쓴다 · 원자적으로 갈아 끼우고, 실제로 적은 자리를 돌려준다</summary>
     private static string Write(ShotSession session, string path, ShotScene scene, BitmapSource image)
@@ -438,7 +438,7 @@ public static class ShotBoards
         if (ext is not (".png" or ".jpg" or ".jpeg"))
             throw new ArgumentException("내보낼 수 없는 형식입니다 · " + ext);
         // 바탕 그림이 있으면 그 해상도 그대로, 없으면 MaxExportPixels 안으로 줄인다
-        var image = ShotPainter.Render(scene, baseImage, max: baseImage is null ? ShotPainter.FitScale(scene.Frame, MaxExportPixels) : 1);
+        var image = ShotPainter.Render(scene, baseImage, scale: baseImage is null ? ShotPainter.FitScale(scene.Frame, MaxExportPixels) : 1);
         var bytes = ext == ".png" ? ShotPainter.EncodePng(image) : EncodeJpeg(image);
         ShotFile.WriteAtomic(path, bytes);
         return (image.PixelWidth, image.PixelHeight);

@@ -875,8 +875,8 @@ public static class ShotPainter
 		// The area is the box snapped outward to whole pixels and clamped to the base image,
 		// because CroppedBitmap takes integer rectangles.
 		var area = new Box(Math.Floor(Math.Max(0, box.X)), Math.Floor(Math.Max(0, box.Y)), 0, 0);
-		area.Width = Math.Min(baseImage.PixelWidth, Math.Ceiling(box.Right)) - area.X;
-		area.Height = Math.Min(baseImage.PixelHeight, Math.Ceiling(box.Bottom)) - area.Y;
+		area = area with { Width = Math.Min(baseImage.PixelWidth, Math.Ceiling(box.Right)) - area.X };
+		area = area with { Height = Math.Min(baseImage.PixelHeight, Math.Ceiling(box.Bottom)) - area.Y };
 		if (area.Width < 1 || area.Height < 1) return;
 
 		if (!context.Effects.TryGetValue(e.Id, out var checkpoint)
@@ -899,8 +899,8 @@ public static class ShotPainter
 	{
 		var scene = context.Scene;
 		var area = new Box(Math.Floor(box.X), Math.Floor(box.Y), 0, 0);
-		area.Width = Math.Ceiling(box.Right) - area.X;
-		area.Height = Math.Ceiling(box.Bottom) - area.Y;
+		area = area with { Width = Math.Ceiling(box.Right) - area.X };
+		area = area with { Height = Math.Ceiling(box.Bottom) - area.Y };
 		if (area.Width < 1 || area.Height < 1) return;
 		// Past the budget a plain overlay stands in for the effect.
 		if (area.Width * area.Height > MaxMosaicPixels)
