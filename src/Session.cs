@@ -40,6 +40,7 @@ public sealed class ShotSession
     {
         // Once a save was diverted, later saves to the same source keep going to the chosen file
         // while it still exists, instead of picking a new one each time.
+        var requested = path;
         if (_diverted is var (source, target) && String.Equals(source, path, StringComparison.OrdinalIgnoreCase) && File.Exists(target))
         {
             path = target;
@@ -50,7 +51,7 @@ public sealed class ShotSession
         {
             // The diversion is remembered only when the chosen file differs from the requested
             // one.
-            _diverted = (path, chosen);
+            _diverted = (requested, chosen);
         }
 
         return chosen;
