@@ -380,6 +380,7 @@ public sealed class ShotSession
             }
 
             changed.UnionWith(old.Keys);
+            if (after.Changed != before.Changed) changed.UnionWith(after.Changed);
         }
 
         // Order counts as changed when the count differs or the id sequence differs, even if the

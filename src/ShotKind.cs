@@ -36,3 +36,9 @@ public enum ShotHandle { TopLeft, Top, TopRight, Right, BottomRight, Bottom, Bot
 public enum ShotOrder { ToFront, Forward, Backward, ToBack }
 
 public enum ShotAdjustKind { Levels, Curves, BrightnessContrast, Exposure, HueSaturation, ColorBalance, Invert, Desaturate }
+
+/// <summary>What the grip under the pointer does to the selection.</summary>
+public enum HandleKind { Corner, Edge, Rotate, Endpoint }
+
+/// <summary>How a new area joins the one already chosen; the first means no modifier key.</summary>
+public enum AreaMode { Replace, Add, Subtract, Intersect }

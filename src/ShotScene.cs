@@ -54,6 +54,11 @@ public sealed record ShotScene
     // The next number for a minted element id: "e1", "e2", and so on, never reused.
     public int NextId { get; init; } = 1;
 
+    // Ids an edit names as changed beyond those it replaced, for the screen to redraw; never
+    // serialized. ShotSession.Diff reads it when an edit sets it afresh.
+    [JsonIgnore]
+    public ImmutableArray<string> Changed { get; init; } = [];
+
     [JsonIgnore]
     public bool IsBoard => BaseWidth == 0 && BaseHeight == 0;
 

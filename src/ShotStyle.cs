@@ -66,5 +66,8 @@ public enum ShotArrowhead { None, Arrow, Triangle, TriangleOutline, Circle, Circ
 
 public enum ShotTextAlign { Left, Center, Right }
 
+/// <summary>The stroke widths the editor offers.</summary>
+public enum ShotStrokeLevel { Thin, Bold, Heavy }
+
 /// <summary>What a mosaic element does to what lies under it: square blocks, or a smooth blur.</summary>
 public enum ShotEffect { Mosaic, Blur }
