@@ -260,7 +260,7 @@ public sealed partial class ShotEditor {
 			var next = ShotGeometry.CropImage(From, File, b);
 			// Each move replaces the element again under Eventually capture. This looks meant to
 			// gather the drag into one undo step, which the shown code does not prove.
-			editor.Session!.Do(scene => ShotEdits.Replace(scene, next), ShotCapture.Eventually);
+			editor.Session!.Do(scene => ShotEdits.Replace(scene, [next]), ShotCapture.Eventually);
 			editor._canvas.InvalidateDraft();
 		}
 
@@ -297,8 +297,8 @@ public sealed partial class ShotEditor {
 			// Start is snapped only before the element exists. After that it stays fixed while the
 			// other corner keeps snapping.
 			if (_id == null)
-				Start = editor.Snapped(ref _targets!, () => editor.SnapTargets(), Start);
-			at = editor.Snapped(ref _targets!, () => editor.SnapTargets(), at);
+				Start = editor.Snapped(ref _targets!, () => editor.SnapTargets([]), Start);
+			at = editor.Snapped(ref _targets!, () => editor.SnapTargets([]), at);
 			var point = modifiers.HasFlag(ModifierKeys.Shift) ? ShotGeometry.SnapSquare(Start, at) : at;
 			var box = modifiers.HasFlag(ModifierKeys.Alt)
 				? Box.FromPoints(Start - (point - Start), point)
@@ -316,7 +316,7 @@ public sealed partial class ShotEditor {
 				}, ShotCapture.Eventually);
 			} else {
 				var current = session.Scene.Find(_id);
-				session.Do(scene => ShotEdits.Replace(scene, (current with { X = box.X, Y = box.Y, Width = box.Width, Height = box.Height }).Touched()), ShotCapture.Eventually);
+				session.Do(scene => ShotEdits.Replace(scene, [(current with { X = box.X, Y = box.Y, Width = box.Width, Height = box.Height }).Touched()]), ShotCapture.Eventually);
 			}
 		}
 
@@ -344,10 +344,10 @@ public sealed partial class ShotEditor {
 		public override void Move(ShotEditor editor, Vec2 at, Point screen) {
 			var session = editor.Session!;
 			if (_id == null)
-				Start = editor.Snapped(ref _targets!, () => editor.SnapTargets(), Start);
+				Start = editor.Snapped(ref _targets!, () => editor.SnapTargets([]), Start);
 			var point = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)
 				? ShotGeometry.SnapAngle(Start, at)
-				: editor.Snapped(ref _targets!, () => editor.SnapTargets(), at);
+				: editor.Snapped(ref _targets!, () => editor.SnapTargets([]), at);
 			var created = editor.NewElement(Kind, Start) with { Points = ImmutableCollectionsMarshal.AsImmutableArray<Vec2>([Vec2.Zero, point - Start]) };
 			created = ShotGeometry.Normalize(created);
 			if (Kind == ShotKind.Line)
@@ -362,7 +362,7 @@ public sealed partial class ShotEditor {
 				var current = session.Scene.Find(_id);
 				// The element is rebuilt each move, but it keeps its id, seed and version so it
 				// stays the same element in the scene.
-				session.Do(scene => ShotEdits.Replace(scene, (created with { Id = _id, Seed = current.Seed, Version = current.Version }).Touched()), ShotCapture.Eventually);
+				session.Do(scene => ShotEdits.Replace(scene, [(created with { Id = _id, Seed = current.Seed, Version = current.Version }).Touched()]), ShotCapture.Eventually);
 			}
 		}
 	}

@@ -489,8 +489,6 @@ public sealed partial class ShotEditor
     public override Cursor Cursor => Cursors.Cross;
   }
 
-  private sealed record ListItem(string Marker, int Depth, string Text);
-
   private sealed partial class PointGesture : Gesture
   {
     public required ShotElement From;

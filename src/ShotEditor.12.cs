@@ -129,7 +129,7 @@ namespace EVRARO.Shot {
 						var sources = editor.WithBoundText(session.Selection);
 						IReadOnlyList<string> copies = [];
 						session.Do(scene => {
-							var (next, made) = ShotEdits.Duplicate(scene, sources);
+							var (next, made) = ShotEdits.Duplicate(scene, sources, Vec2.Zero);
 							copies = made;
 							return next;
 						}, ShotCapture.Eventually);
@@ -249,7 +249,7 @@ namespace EVRARO.Shot {
 				double width = Math.Max(e.FontSize, handle == ShotHandle.Right ? pointerX - box.X : right - pointerX);
 				// A Left drag keeps the right edge fixed and moves x.
 				double x = handle == ShotHandle.Right ? box.X : right - width;
-				return SizedText((e with { X = x, Width = width }).WithFixedWidth(true)).Touched();
+				return SizedText((e with { X = x, Width = width }).WithFixedWidth(true), null).Touched();
 			}
 		}
 

@@ -200,7 +200,7 @@ public sealed partial class ShotEditor
     /// </summary>
     private AreaMode PressMode()
     {
-        if (_area is null) return AreaMode.New;
+        if (_area is null) return AreaMode.Replace;
         var keys = Keyboard.Modifiers;
         var shift = keys.HasFlag(ModifierKeys.Shift);
         var alt = keys.HasFlag(ModifierKeys.Alt);
@@ -218,7 +218,7 @@ public sealed partial class ShotEditor
         var mode = PressMode();
         // A plain press inside an area that is not inverted drags the area instead of starting a
         // new selection.
-        if (mode == AreaMode.New && !AreaInverted && _area is { } area && AreaHit(at))
+        if (mode == AreaMode.Replace && !AreaInverted && _area is { } area && AreaHit(at))
         {
             Begin(new AreaMoveGesture { From = area, Rings = _areaRings }, at, screen);
             return;
@@ -231,22 +231,22 @@ public sealed partial class ShotEditor
 
     private void RefreshAreaCursor()
     {
-        if (_tool is not (ShotTool.Area or ShotTool.Lasso)) return;
+        if (_tool is not (ShotTool.Marquee or ShotTool.Lasso)) return;
         UpdateCursor();
         _canvas.InvalidateOverlay();
     }
 
     private void PaintAreaMark(DrawingContext dc)
     {
-        if (_tool is not (ShotTool.Area or ShotTool.Lasso)) return;
+        if (_tool is not (ShotTool.Marquee or ShotTool.Lasso)) return;
         var mode = _gesture switch
         {
             AreaGesture area => area.Mode,
             LassoGesture lasso => lasso.Mode,
             null => PressMode(),
-            _ => AreaMode.New,
+            _ => AreaMode.Replace,
         };
-        if (mode == AreaMode.New) return;
+        if (mode == AreaMode.Replace) return;
         // Rounding to the pixel and then adding .5 puts the 1-pixel marks on pixel centres, so
         // they draw sharp. The mark sits 12 pixels below and to the right of the pointer.
         var c = new Point(Math.Round(_lastScreen.X) + 12.5, Math.Round(_lastScreen.Y) + 12.5);

@@ -243,15 +243,15 @@ public sealed partial class ShotEditor
             _                => ShotKind.Rectangle,
         } }, at, screen);
 
-    /// <summary>Snaps a cursor to the placed points and their lines, and to the angle step,
-    /// holding to the targets it already found.</summary>
+    /// <summary>Snaps a cursor to the placed points and their lines, holding to the targets it
+    /// already found.</summary>
     Vec2 SnapLinear(Vec2 at)
     {
         // The placed points are copied, so the targets built later do not follow the live list as
         // it grows.
         var placed = _linear?.ToList() ?? [];
         return Snapped(ref _linearTargets,
-            () => SnapTargets([], placed), at, points: true, angles: true);
+            () => SnapTargets([], placed), at);
     }
 
     void PressLinear(Vec2 at, Point screen)
@@ -293,8 +293,8 @@ public sealed partial class ShotEditor
         s.Do(scene =>
         {
             var added = AddDrawn(scene, element);
-            id = added.ids[0];
-            return added.scene;
+            id = added.Ids[0];
+            return added.Scene;
         });
         // id stays null if Do never ran the edit, and then the tool is left as it is.
         if (id is not null) AfterDraw(id);
@@ -350,7 +350,7 @@ public sealed partial class ShotEditor
         // The style is applied to what is picked, and the defaults are put back afterwards, so
         // only this panel's own head settings carry over to new lines.
         var save = Defaults;
-        ApplyStyle(s => s with { StartHead = start ?? s.StartHead, EndHead = end ?? s.EndHead }, enter: null);
+        ApplyStyle(s => s with { StartHead = start ?? s.StartHead, EndHead = end ?? s.EndHead }, element: null);
         Defaults = save;
     }
 
@@ -366,12 +366,12 @@ public sealed partial class ShotEditor
         // edges become open.
         ApplyStyle(s => s with
         {
-            Edges = edges, Arrow = arrow ?? s.Arrow,
+            Edges = edges, ArrowType = arrow ?? s.ArrowType,
             StartHead = edges == ShotEdges.Open && s.StartHead == ShotArrowhead.None
                 ? ShotArrowhead.Triangle : s.StartHead,
             EndHead = edges == ShotEdges.Open && s.EndHead == ShotArrowhead.None
                 ? ShotArrowhead.Triangle : s.EndHead,
-        }, enter: null);
+        }, element: null);
         // Only with no pen and nothing picked do the new edges become the defaults.
         if (_tool == ShotTool.Pen || Session?.Selection.IsEmpty == false) Defaults = save;
     }
@@ -402,7 +402,7 @@ public sealed partial class ShotEditor
     // MARK: Freehand / Highlighter
 
     void BeginFreehand(Vec2 at, Point screen) =>
-        Begin(new FreehandGesture { Kind = _tool == ShotTool.Highlighter ? ShotKind.Highlight : ShotKind.Freedraw,
+        Begin(new FreehandGesture { Kind = _tool == ShotTool.Highlighter ? ShotKind.Highlighter : ShotKind.Freedraw,
             Tip = _tool == ShotTool.Brush ? "soft" : null,
             Pointer = _tool == ShotTool.Highlighter ? Cursors.Cross : BrushCursor }, at, screen);
 
@@ -419,8 +419,8 @@ public sealed partial class ShotEditor
         s.Do(scene =>
         {
             var added = AddDrawn(scene, element);
-            id = added.ids[0];
-            return added.scene;
+            id = added.Ids[0];
+            return added.Scene;
         });
         if (id is not null) SelectAuto([id]);
     }

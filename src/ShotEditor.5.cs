@@ -454,18 +454,18 @@ public sealed partial class ShotEditor
                 // Shapes with an inside get their fill changed; open freehand and highlighter
                 // strokes get their stroke changed; anything else is skipped.
                 if (e is null || (!has && e.Kind is not (ShotKind.Freedraw or ShotKind.Highlighter))) continue;
-                scene = ShotStyling.Style(scene, [id], has
-                    ? e.Style with { Fill = color }
-                    : e.Style with { Stroke = color });
+                scene = ShotEdits.Restyle(scene, [id], style => has
+                    ? style with { Fill = color }
+                    : style with { Stroke = color });
                 var state = scene.Find(id);
-                if (state is not null) changed.Add(state.TextHost ?? state.Id);
+                if (state is not null) changed.Add(state.ContainerId ?? state.Id);
                 // Labels inside a filled shape take the colour as their text colour.
-                if (state is { TextHost: null })
+                if (state is { ContainerId: null })
                     foreach (var child in scene.Elements.Where(c => c.ContainerId == state.Id))
                     {
-                        scene = ShotStyling.Style(scene, [child.Id], child.Style with { Stroke = color });
+                        scene = ShotEdits.Restyle(scene, [child.Id], style => style with { Stroke = color });
                         var laid = scene.Find(child.Id);
-                        if (laid is not null) changed.Add(laid.TextHost ?? laid.Id);
+                        if (laid is not null) changed.Add(laid.ContainerId ?? laid.Id);
                     }
             }
             return scene with { Changed = changed.Distinct().ToImmutableArray() };
@@ -526,7 +526,7 @@ public sealed partial class ShotEditor
         var scene = s.Scene;
         var frame = scene.Frame;
         // On a board a flood only runs on a visible image under the pointer.
-        if ((scene.IsBoard && !scene.Elements.Any(e => e is { IsImage: true } && !e.Hidden && ShotGeometry.Hit(e, at))) || !frame.Contains(at))
+        if ((scene.IsBoard && !scene.Elements.Any(e => e is { IsImage: true } && !e.Hidden && ShotGeometry.Hit(e, at, Slack))) || !frame.Contains(at))
         { Notice?.Invoke(scene.IsBoard ? "보드의 빈 곳은 M · Shift+L 로 영역을 고른 뒤 채웁니다" : "그림 밖입니다"); return; }
         var source = _canvas.BaseImage;
         var scale = source is null ? ShotPainter.FitScale(frame, 3.2e7) : 1;

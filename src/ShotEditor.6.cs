@@ -365,11 +365,11 @@ public sealed partial class ShotEditor
                     break;
 
                 case Key.OemOpenBrackets:
-                    Edit((scene, ids) => shift ? ShotEdits.SendToBack(scene, ids) : ShotEdits.SendBackward(scene, ids));
+                    Reorder(shift ? ShotOrder.ToBack : ShotOrder.Backward);
                     return true;
 
                 case Key.OemCloseBrackets:
-                    Edit((scene, ids) => shift ? ShotEdits.BringToFront(scene, ids) : ShotEdits.BringForward(scene, ids));
+                    Reorder(shift ? ShotOrder.ToFront : ShotOrder.Forward);
                     return true;
 
                 case Key.OemComma:

@@ -416,7 +416,7 @@ public sealed partial class ShotEditor
     }
 
     /// <summary>The freedraw tools keep their just-drawn element selected; JustDrawn is true while that automatic selection still stands.</summary>
-    private bool KeepsDrawing => _tool is ShotTool.Freedraw or ShotTool.Highlighter or ShotTool.Marker or ShotTool.Brush;
+    private bool KeepsDrawing => _tool is ShotTool.Freedraw or ShotTool.Highlighter or ShotTool.Brush;
     /// <summary>
     /// True only for the freedraw tools, and only while the selection equals the one recorded
     /// automatically.

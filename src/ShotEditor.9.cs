@@ -56,7 +56,7 @@ public sealed partial class ShotEditor
 
         if (hit.Kind == ShotKind.Text)
         {
-            StartEditText(hit, create: true);
+            StartEditText(hit, selectAll: true);
             return;
         }
 
@@ -95,7 +95,7 @@ public sealed partial class ShotEditor
         if (hit.Kind <= ShotKind.Arrow)
         {
             var label = session.Scene.Elements.FirstOrDefault(e => e.ContainerId == hit.Id);
-            if (label is not null) { StartEditText(label, create: true); return; }
+            if (label is not null) { StartEditText(label, selectAll: true); return; }
             BeginNewText(at, hit);
         }
     }
@@ -155,7 +155,7 @@ public sealed partial class ShotEditor
                 if (target is not null && UsesEndpoints(target))
                 {
                     // A line shows handles at its points instead of a box around it.
-                    foreach (var end in ShotGeometry.WorldPoints(target, implicitOnly: true))
+                    foreach (var end in ShotGeometry.WorldPoints(target, true))
                     {
                         Knob(dc, _canvas.ToScreen(end), round: true);
                     }
@@ -175,7 +175,7 @@ public sealed partial class ShotEditor
                             Knob(dc, RotatePoint(box, angle), round: true);
                             if (target is not null && ShotPoints.CanEdit(target))
                             {
-                                foreach (var point in ShotGeometry.WorldPoints(target, implicitOnly: true))
+                                foreach (var point in ShotGeometry.WorldPoints(target, true))
                                 {
                                     Knob(dc, _canvas.ToScreen(point), round: true);
                                 }
@@ -293,7 +293,7 @@ public sealed partial class ShotEditor
             ? Box.FromPoints(_canvas.ToScene(new Point()), _canvas.ToScene(new Point(_canvas.ActualWidth, _canvas.ActualHeight)))
             : null;
         // Labels bound to the moving objects travel with them and must not attract them.
-        return ShotSnap.Targets(Session!.Scene, WithBoundText(exclude), callout: callout, extra: extra);
+        return ShotSnap.Targets(Session!.Scene, WithBoundText(exclude), view: callout, extra: extra);
     }
 
     /// <summary>Moves a point onto the nearest target within reach and remembers what to show for it.</summary>

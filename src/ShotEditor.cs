@@ -48,7 +48,7 @@ public sealed partial class ShotEditor {
     readonly ShotCanvas _canvas;
     readonly Canvas _textLayer;
 
-    Gesture _gesture = Gesture.None;
+    Gesture? _gesture;
     MouseButton _gestureButton;
     bool _spaceHeld;
     Point _lastScreen;
@@ -82,7 +82,7 @@ public sealed partial class ShotEditor {
 
     const int FloodTolerance = 32;
     const string LockedNotice = "잠긴 도형입니다 · 잠금을 풀고 채웁니다";
-    (ShotScene scene, ShotColor color, Box? area, Vec2[][]? rings, bool inverted)? _lastFill;
+    (ShotScene Scene, ShotColor Color, Box? Area, Vec2[][]? Rings, bool Inverted)? _lastFill;
     const string FillChanged = "채우는 동안 작도가 바뀌어 그만뒀습니다 · 다시 해 주세요";
 
     const double FrameGripGap = 5;
@@ -162,7 +162,7 @@ public sealed partial class ShotEditor {
     {
         // No undo step is recorded while a drag is running or ending; the area is still changing
         // at that point.
-        if (_gesture != Gesture.None || _endingGesture || Session is not { } session) return;
+        if (_gesture != null || _endingGesture || Session is not { } session) return;
         session.StepArea(_area is { } box ? new ShotArea(box, _areaRings, AreaInverted) : null);
     }
 

@@ -474,7 +474,7 @@ public static class ShotEdits
     /// filling <paramref name="box"/>.  The file is kept in the scene too, so
     /// the shape never points at nothing.
     /// </summary>
-    public static (ShotScene scene, string id) AddImage(ShotScene scene, ShotImageFile file, Box box)
+    public static (ShotScene Scene, string Id) AddImage(ShotScene scene, ShotImageFile file, Box box)
     {
         if (ShotFiles.Problem(file) is { } broken) throw new ArgumentException(broken);
         // AddImage alone lets go of every unused file, keeping none beyond what the scene points
