@@ -253,6 +253,11 @@ namespace EVRARO.Shot {
 			}
 		}
 
+		/// <summary>A picture keeps its proportions on a corner unless Shift is held; anything else keeps them only with Shift.</summary>
+		private static bool KeepsAspect(ShotElement e, bool ratio, ShotHandle handle) => e.IsImage && !IsSide(handle) ? !ratio : ratio;
+
+		private static bool IsSide(ShotHandle handle) => handle is ShotHandle.Top or ShotHandle.Right or ShotHandle.Bottom or ShotHandle.Left;
+
 		private sealed class RotateGesture : Gesture {
 			public required List<ShotElement> From;
 			public override void Move(ShotEditor editor, Vec2 at, Point screen) {

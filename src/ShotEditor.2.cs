@@ -173,6 +173,36 @@ public sealed partial class ShotEditor
         return false;
     }
 
+    /// <summary>
+    /// The area's pixels of <paramref name="layers"/> as a new picture file, or of the base picture
+    /// when that is null; outside the rings, or inside them when inverted, stays clear. Null when
+    /// nothing there has ink. A draft shows the picture under the pointer while it is packed.
+    /// </summary>
+    private async Task<ShotImageFile?> LiftPicture(ShotScene scene, BitmapSource? image, HashSet<string>? layers, Box snapped,
+        Vec2[][]? rings, bool inverted, Box box, bool draft)
+    {
+        // Layers are drawn alone, as on a board with no background, over the scene's frame.
+        var source = layers is null
+            ? scene with { Elements = [] }
+            : scene with { Elements = [.. scene.Elements.Where(e => layers.Contains(e.Id))], BaseWidth = 0, BaseHeight = 0, Background = null, Crop = scene.Frame };
+        // Pictures among the layers are lifted at their own resolution first, and at the scene's
+        // when that packs too big.
+        var sharp = layers is null ? 1 : ShotPainter.DetailScale(source, source.Elements, box.Width, box.Height);
+        foreach (var detail in sharp > 1 ? new[] { sharp, 0 } : [0])
+        {
+            if (RenderRegion(source, layers is null ? image : null, snapped, rings, inverted, detail) is not { } picture) return null;
+            if (draft)
+            {
+                _liftDraft = (picture, box);
+                _canvas.InvalidateDraft();
+            }
+            var last = detail == 0;
+            var (file, size) = await OffUi(() => Pack(picture, true, last));
+            if (file is not null || size == 0) return file;
+        }
+        return null;
+    }
+
     private void RestoreLift()
     {
         if (_lifted is not { } lifted) return;
@@ -282,6 +312,23 @@ public sealed partial class ShotEditor
     }
 
     private Pen AntsFront => _antsFront ??= new Pen(Brushes.White, 1) { DashStyle = _antsDash };
+
+    /// <summary>Marching ants: a black line under white dashes, so they show on any picture.</summary>
+    private void DrawAnts(DrawingContext dc, Geometry outline)
+    {
+        dc.DrawGeometry(null, AntsBack, outline);
+        dc.DrawGeometry(null, AntsFront, outline);
+    }
+
+    private Geometry ScreenBox(Box box) =>
+        Freeze(new RectangleGeometry(new Rect(_canvas.ToScreen(box.TopLeft), _canvas.ToScreen(box.BottomRight))));
+
+    private IEnumerable<Point> ScreenRing(Vec2[] ring) => ring.Select(p => _canvas.ToScreen(p));
+
+    /// <summary>The size of an area being drawn shows below and right of the pointer, kept on the canvas.</summary>
+    private Point SizeLabelAt(FormattedText text) => new(
+        Math.Max(4, Math.Min(_lastScreen.X + 18, _canvas.ActualWidth - text.Width - 14)),
+        Math.Max(4, Math.Min(_lastScreen.Y + 22, _canvas.ActualHeight - text.Height - 12)));
 
     private void MarchAnts(bool on)
     {

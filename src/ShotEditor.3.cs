@@ -215,6 +215,52 @@ public sealed partial class ShotEditor
         return !grip.Left && !grip.Right ? Cursors.SizeNS : Cursors.SizeWE;
     }
 
+    /// <summary>A picture's frame shows its grips, except while a crop is being made.</summary>
+    private bool ShowsFrame(ShotScene scene) => !scene.IsBoard && _tool != ShotTool.Crop && _cropId is null;
+
+    /// <summary>Where a frame grip sits: just outside its corner of the frame, on screen.</summary>
+    private Point FrameGripAt(Box frame, FrameCorner corner)
+    {
+        Point at = _canvas.ToScreen(new Vec2(corner.Sx < 0 ? frame.X : frame.Right, corner.Sy < 0 ? frame.Y : frame.Bottom));
+        return new Point(at.X + corner.Sx * FrameGripGap, at.Y + corner.Sy * FrameGripGap);
+    }
+
+    private FrameCorner? FrameHandleAt(Point screen)
+    {
+        if (Session is not { } s || !ShowsFrame(s.Scene))
+            return null;
+        foreach (FrameCorner corner in FrameCorners)
+            if ((FrameGripAt(s.Scene.Frame, corner) - screen).Length <= FrameGripReach)
+                return corner;
+        return null;
+    }
+
+    private static Cursor FrameCursor(FrameCorner corner) => corner.Sx == corner.Sy ? Cursors.SizeNWSE : Cursors.SizeNESW;
+
+    /// <summary>
+    /// Shades what lies outside a picture's frame, which the saved picture leaves out, and puts a
+    /// grip on each corner.
+    /// </summary>
+    private void PaintFrame(DrawingContext dc, ShotScene scene)
+    {
+        if (!ShowsFrame(scene))
+            return;
+        Box frame = scene.Frame;
+        Rect inner = new(_canvas.ToScreen(frame.TopLeft), _canvas.ToScreen(frame.BottomRight));
+        GeometryGroup shade = new() { FillRule = FillRule.EvenOdd };
+        shade.Children.Add(new RectangleGeometry(new Rect(0, 0, _canvas.ActualWidth, _canvas.ActualHeight)));
+        shade.Children.Add(new RectangleGeometry(inner));
+        dc.DrawGeometry(FrameShade, null, shade);
+        dc.DrawRectangle(null, FrameEdgePen, inner);
+        foreach (Pen pen in new[] { FrameGripBackPen, FrameGripPen })
+            foreach (FrameCorner corner in FrameCorners)
+            {
+                Point at = FrameGripAt(frame, corner);
+                dc.DrawLine(pen, at, new Point(at.X - corner.Sx * FrameGripArm, at.Y));
+                dc.DrawLine(pen, at, new Point(at.X, at.Y - corner.Sy * FrameGripArm));
+            }
+    }
+
     private static Vec2 SourcePoint(ShotElement e, ShotImageFile file, Vec2 at)
     {
         Box bounds = ShotGeometry.Bounds(e);
@@ -426,6 +472,39 @@ public sealed partial class ShotEditor
         }
         EndImageCrop();
         PickTool(ShotTool.Select);
+    }
+
+    /// <summary>Whether a picture element is open for cropping.</summary>
+    public bool IsCroppingImage => CropTarget() is not null;
+
+    /// <summary>Opens the one picture selected for cropping; false when there is none, or it is locked.</summary>
+    private bool BeginImageCrop()
+    {
+        if (Session is not { } s || SelectedElements is not [{ IsImage: true } image] || s.Scene.FileOf(image) is null)
+            return false;
+        if (image.Locked)
+        {
+            Notice?.Invoke("잠긴 이미지는 자를 수 없습니다 · Ctrl+Shift+L 로 푼 뒤");
+            return false;
+        }
+        CommitText();
+        EndPointEdit();
+        _cropId = image.Id;
+        Notice?.Invoke("이미지 자르기 · 손잡이를 끌거나 그림 안을 끌어 새로 자르기 · Enter · Esc 로 마치기");
+        _canvas.InvalidateDraft();
+        _canvas.InvalidateOverlay();
+        UpdateCursor();
+        return true;
+    }
+
+    private void EndImageCrop()
+    {
+        if (_cropId is null)
+            return;
+        _cropId = null;
+        _canvas.InvalidateDraft();
+        _canvas.InvalidateOverlay();
+        UpdateCursor();
     }
 
     public bool ToolLocked { get; set; }

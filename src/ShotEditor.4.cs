@@ -95,6 +95,64 @@ public sealed partial class ShotEditor
         RunAfterGesture();
     }
 
+    /// <summary>Runs the work queued for the end of the gesture, once.</summary>
+    void RunAfterGesture()
+    {
+        var queued = _afterGesture.ToList();
+        _afterGesture.Clear();
+        foreach (var work in queued) work();
+    }
+
+    /// <summary>
+    /// A press starts what the tool does. The middle button, a held Space or the hand tool pans;
+    /// before the tool, a frame grip drags the frame, and an open text, image crop or point edit
+    /// takes the press, and Alt may move a copy.
+    /// </summary>
+    void OnMouseDown(object sender, MouseButtonEventArgs e)
+    {
+        if (Session is not { } session || _gesture is not null) return;
+        var screen = e.GetPosition(_canvas);
+        var at = _canvas.ToScene(screen);
+        _lastScreen = screen;
+        _gestureButton = e.ChangedButton;
+        ReadStylus(e);
+        if (e.ChangedButton == MouseButton.Middle || e.ChangedButton == MouseButton.Left && (_spaceHeld || _tool == ShotTool.Hand))
+        {
+            e.Handled = true;
+            Begin(new PanGesture(), at, screen);
+            return;
+        }
+        if (e.ChangedButton != MouseButton.Left) return;
+        e.Handled = true;
+        _canvas.Focus();
+        // A press first ends the typing; with a drawing tool that is all it does.
+        if (IsTyping)
+        {
+            CommitText();
+            if (StopsAfterCommit(e.ClickCount)) return;
+        }
+        if (e.ClickCount == 2) { DoubleClick(at); return; }
+        if (FrameHandleAt(screen) is { } corner) { Begin(new FrameGesture(session.Scene.Frame, corner), at, screen); return; }
+        if (_cropId is not null && PressCrop(at, screen)) return;
+        if (_pointEditId is not null && PressPoints(at, screen)) return;
+        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Alt) && PressAltCopy(at, screen)) return;
+        if (_colorSampler is not null) { PressEyedropper(at, screen); return; }
+        switch (_tool)
+        {
+            case ShotTool.Select: PressSelect(at, screen); break;
+            case ShotTool.Marquee or ShotTool.Lasso: PressArea(at, screen); break;
+            case ShotTool.Crop: PressCropTool(at, screen); break;
+            case ShotTool.Rectangle or ShotTool.Diamond or ShotTool.Ellipse or ShotTool.Mosaic: BeginShape(at, screen); break;
+            case ShotTool.Arrow or ShotTool.Line or ShotTool.Pen or ShotTool.StraightLine: PressLinear(at, screen); break;
+            case ShotTool.Freedraw or ShotTool.Brush or ShotTool.Highlighter: BeginFreehand(at, screen); break;
+            case ShotTool.Step: PlaceStep(at); break;
+            case ShotTool.Text: PressText(at); break;
+            case ShotTool.Eyedropper: PressEyedropper(at, screen); break;
+            case ShotTool.Bucket: PressBucket(at); break;
+            case ShotTool.Eraser: Begin(new EraseGesture(), at, screen); EraseAt(at); break;
+        }
+    }
+
     void OnMouseMove(object sender, MouseEventArgs e)
     {
         if (Session is null) return;

@@ -143,12 +143,16 @@ public sealed partial class ShotEditor
                 yield return Center(over, element);
         foreach (var frame in changed)
         {
-            // Only elements whose Container flag is set, true or false, carry a label to recentre.
-            if (frame.IsLinear || (frame.Container is not true and not false)) continue;
-            var label = session.Scene.Find(frame.Id);
+            // Only the shapes that hold a label carry one to recentre.
+            if (frame.IsLinear || frame.Kind is not (ShotKind.Rectangle or ShotKind.Diamond or ShotKind.Ellipse)) continue;
+            var label = TextOver(frame, session.Scene);
             if (label is not null && !moved.Contains(label.Id)) yield return Center(label, frame);
         }
     }
+
+    /// <summary>The label bound to a shape or a line, if it has one.</summary>
+    private static ShotElement? TextOver(ShotElement host, ShotScene scene) =>
+        scene.Elements.FirstOrDefault(e => e.ContainerId == host.Id);
 
     #region 편집칸 정착
 
@@ -546,6 +550,39 @@ public sealed partial class ShotEditor
         catch (Exception ex) when (ex is not OutOfMemoryException and not StackOverflowException)
         { CrashGuard.Log("shot-fill", ex); Notice?.Invoke("채우지 못했습니다"); }
         finally { _working--; }
+    }
+
+    /// <summary>
+    /// The pixels joined to the seed, side by side, whose colour stays within the tolerance of the
+    /// seed's in every channel, alpha included.
+    /// </summary>
+    private static bool[] FloodMask(byte[] bgra, int width, int height, int seedX, int seedY, int tolerance)
+    {
+        var mask = new bool[width * height];
+        var seed = (seedY * width + seedX) * 4;
+        bool Near(int pixel)
+        {
+            for (var c = 0; c < 4; c++)
+                if (Math.Abs(bgra[pixel * 4 + c] - bgra[seed + c]) > tolerance) return false;
+            return true;
+        }
+        var stack = new Stack<int>();
+        stack.Push(seedY * width + seedX);
+        mask[seedY * width + seedX] = true;
+        while (stack.Count > 0)
+        {
+            var p = stack.Pop();
+            int x = p % width, y = p / width;
+            foreach (var (nx, ny) in new[] { (x - 1, y), (x + 1, y), (x, y - 1), (x, y + 1) })
+            {
+                if (nx < 0 || ny < 0 || nx >= width || ny >= height) continue;
+                var n = ny * width + nx;
+                if (mask[n] || !Near(n)) continue;
+                mask[n] = true;
+                stack.Push(n);
+            }
+        }
+        return mask;
     }
 
     private static (BitmapSource, Box)? FloodPicture(BitmapSource rendered, Box frame, double scale, Vec2 at, ShotColor color, bool again)

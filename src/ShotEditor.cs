@@ -267,6 +267,29 @@ public sealed partial class ShotEditor {
         => CombineArea(Polygon(points.Select(p => new Point(p.X, p.Y))), mode);
 
     /// <summary>
+    /// Puts a new area in place of the chosen one, or none; a new one is cut to the frame like any
+    /// other and may be inverted.
+    /// </summary>
+    void SetArea(Box? area, bool inverted)
+    {
+        if (area is { } box)
+        {
+            CombineArea(box, AreaMode.Replace);
+            if (inverted && _area is not null) InvertArea();
+            return;
+        }
+        (_area, _areaRings, AreaInverted, _areaLayers) = (null, null, false, null);
+        _canvas.InvalidateOverlay();
+        StepArea();
+    }
+
+    void SetLasso(List<Vec2> points, bool inverted)
+    {
+        CombineLasso(points, AreaMode.Replace);
+        if (inverted && _area is not null) InvertArea();
+    }
+
+    /// <summary>
     /// Merges a new shape into the current area using the mode; on a capture the shape is first cut
     /// to the frame, while a board leaves it unbounded.
     /// </summary>
@@ -332,6 +355,13 @@ public sealed partial class ShotEditor {
             if (ring.Count >= 3 && Math.Abs(RingArea(ring)) >= .5) rings.Add([.. ring]);
         }
         return [.. rings];
+    }
+
+    /// <summary>A ring takes a point unless it repeats the one before it.</summary>
+    static void AddRingPoint(List<Vec2> ring, Point point)
+    {
+        var at = new Vec2(point.X, point.Y);
+        if (ring.Count == 0 || ring[^1] != at) ring.Add(at);
     }
 
     /// <summary>
