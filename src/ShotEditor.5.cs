@@ -240,6 +240,67 @@ public sealed partial class ShotEditor
 
     private bool LeavesRight(Point screen) =>
         screen.X >= _canvas.ActualWidth - 2 && screen.Y >= 0 && screen.Y <= _canvas.ActualHeight;
+
+    private IReadOnlyCollection<ShotElement> SelectedImages() => SelectedElements.Where(e => e.IsImage).ToList();
+
+    /// <summary>
+    /// 고른 그림을 창 밖으로 끌어낸다 — 임시 폴더의 PNG 파일로, 한 장이면 그림으로도 실어 다른 프로그램이나 바탕화면에 놓는다.
+    /// 옮기던 동작은 취소되어 그림은 제자리에 남는다. 끌기를 넘겨받았으면 <c>true</c>.
+    /// <paramref name="right"/>: 오른쪽(창이나 바탕화면의 오른쪽 끝)으로 나갔다 — 포인터가 아직 캔버스 위일 수 있어, 여기에
+    /// 도로 놓인 것은 <see cref="OnDragOver"/>가 <see cref="DragOutFormat"/>으로 알아보고 받지 않는다.
+    /// </summary>
+    private bool DragImagesOut(bool right)
+    {
+        if (_draggingOut || Session is not { } session) return false;
+        var images = SelectedImages();
+        if (images.Count == 0) return false;
+        // The scene is read before the move is called off, since a copy dragged with Alt exists
+        // only in it.
+        var scene = session.Scene;
+        _draggingOut = true;
+        try
+        {
+            // The images leave as copies, so the move ends here, cancelled, and they stay where
+            // they were; the drag below takes the mouse from the canvas anyway.
+            EndGesture(true);
+            var data = new DataObject();
+            var folder = DragOutFolder();
+            var paths = new List<string>();
+            foreach (var image in images)
+            {
+                if (ShotPainter.RenderImage(image, scene) is not { } drawn) continue;
+                // As in CopyData, an unchanged PNG goes out as its own bytes.
+                var png = scene.FileOf(image) is { MimeType: ShotFiles.Png } file && ReferenceEquals(drawn, ShotImages.Get(file, 0))
+                    ? file.Bytes : ShotPainter.EncodePng(drawn);
+                var path = Path.Combine(folder, $"board_img_{paths.Count + 1:0000}.png");
+                File.WriteAllBytes(path, png);
+                paths.Add(path);
+                if (images.Count == 1) { data.SetImage(drawn); data.SetData("PNG", new MemoryStream(png)); }
+            }
+            if (paths.Count == 0) return true;
+            data.SetData(DataFormats.FileDrop, paths.ToArray());
+            data.SetData(DragOutFormat, folder);
+            DragDrop.DoDragDrop(_canvas, data, DragDropEffects.Copy);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Notice?.Invoke("그림을 끌어내지 못했습니다 · " + ex.Message);
+        }
+        finally { _draggingOut = false; }
+        return true;
+    }
+
+    /// <summary>끌어낼 그림을 쓸 새 임시 폴더. 앞서 끌어낸 폴더들은 이때 지운다 — 그 끌기는 끝났고 놓인 곳은 이미 읽어 갔다.</summary>
+    private static string DragOutFolder()
+    {
+        var temp = Path.GetTempPath();
+        foreach (var old in Directory.EnumerateDirectories(temp, DragOutPrefix + "*"))
+        {
+            try { Directory.Delete(old, true); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }   // 아직 쓰이는 폴더는 다음 번에
+        }
+        return Directory.CreateDirectory(Path.Combine(temp, DragOutPrefix + Guid.NewGuid().ToString("N"))).FullName;
+    }
     #endregion
     #region 색
 
