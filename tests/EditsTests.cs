@@ -68,7 +68,7 @@ public class EditsTests
         var nested = ShotEdits.Group(ShotEdits.Group(scene, ["e1", "e2"]), ["e1", "e2", "e3"]);
         Assert.Equal<string>(["g100", "g101"], nested.Find("e1")!.GroupIds);
 
-        var opened = ShotEdits.Ungroup(nested, ["e3"]);
+        var opened = ShotEdits.Ungroup(nested, ["e1"]);
         Assert.Equal<string>(["g100"], opened.Find("e2")!.GroupIds);
         Assert.Empty(opened.Find("e3")!.GroupIds);
     }
@@ -93,7 +93,7 @@ public class EditsTests
         Assert.True(locked.Find("e1")!.Locked && locked.Find("e2")!.Locked);
         Assert.False(ShotEdits.ToggleLock(locked, ["e1", "e2"]).Elements.Any(e => e.Locked));
 
-        var hidden = ShotEdits.ToggleHidden(scene, ["e2"]);
+        var hidden = ShotEdits.ToggleHidden(scene, ["e1", "e2"]);
         Assert.True(hidden.Elements.All(e => e.Hidden));
         Assert.False(ShotEdits.ToggleHidden(hidden, ["e1", "e2"]).Elements.Any(e => e.Hidden));
     }
