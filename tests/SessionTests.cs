@@ -114,6 +114,22 @@ public class SessionTests
     }
 
     [Fact]
+    public void AnEditNamesMoreChangedIdsOnlyOnce()
+    {
+        var s = Open();
+        s.Do(scene => Add(Add(scene)));
+        ShotChange? seen = null;
+        s.Changed += change => seen = change;
+        ShotScene Shift(ShotScene scene, double x) => scene with { Elements = scene.Elements.SetItem(0, scene.Elements[0] with { X = x }) };
+        // The bucket fill names a shape's host as changed beside what it replaced.
+        s.Do(scene => Shift(scene, 4) with { Changed = ["e2"] });
+        Assert.Equal(["e1", "e2"], seen!.Changed.Order());
+        // A later edit carries the list along but names it no more.
+        s.Do(scene => Shift(scene, 5));
+        Assert.Equal(["e1"], seen.Changed);
+    }
+
+    [Fact]
     public void HistoryKeepsTheLastUndoLimitSteps()
     {
         var s = Open();
