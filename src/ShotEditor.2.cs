@@ -181,13 +181,14 @@ public sealed partial class ShotEditor
     private async Task<ShotImageFile?> LiftPicture(ShotScene scene, BitmapSource? image, HashSet<string>? layers, Box snapped,
         Vec2[][]? rings, bool inverted, Box box, bool draft)
     {
-        // Layers are drawn alone, as on a board with no background, over the scene's frame.
+        // Layers are drawn alone, as on a board with no background, over the scene's frame; the
+        // rest is hidden rather than left out, so step badges keep their numbers.
         var source = layers is null
             ? scene with { Elements = [] }
-            : scene with { Elements = [.. scene.Elements.Where(e => layers.Contains(e.Id))], BaseWidth = 0, BaseHeight = 0, Background = null, Crop = scene.Frame };
+            : scene with { Elements = [.. scene.Elements.Select(e => layers.Contains(e.Id) ? e : e with { Hidden = true })], BaseWidth = 0, BaseHeight = 0, Background = null, Crop = scene.Frame };
         // Pictures among the layers are lifted at their own resolution first, and at the scene's
         // when that packs too big.
-        var sharp = layers is null ? 1 : ShotPainter.DetailScale(source, source.Elements, box.Width, box.Height);
+        var sharp = layers is null ? 1 : ShotPainter.DetailScale(source, source.Elements.Where(e => !e.Hidden), box.Width, box.Height);
         foreach (var detail in sharp > 1 ? new[] { sharp, 0 } : [0])
         {
             if (RenderRegion(source, layers is null ? image : null, snapped, rings, inverted, detail) is not { } picture) return null;

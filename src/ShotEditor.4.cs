@@ -135,6 +135,8 @@ public sealed partial class ShotEditor
         if (FrameHandleAt(screen) is { } corner) { Begin(new FrameGesture(session.Scene.Frame, corner), at, screen); return; }
         if (_cropId is not null && PressCrop(at, screen)) return;
         if (_pointEditId is not null && PressPoints(at, screen)) return;
+        // Ctrl+Alt over the area copies its picture, as the area's notice says, whatever the tool.
+        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control | ModifierKeys.Alt) && AreaCopyHit(at)) { Begin(new MoveGesture { AreaCopy = true }, at, screen); return; }
         if (Keyboard.Modifiers.HasFlag(ModifierKeys.Alt) && PressAltCopy(at, screen)) return;
         if (_colorSampler is not null) { PressEyedropper(at, screen); return; }
         switch (_tool)
