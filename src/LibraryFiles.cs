@@ -159,7 +159,7 @@ public static class LibraryFiles
 	}
 
 	// 이름이 겹치면 비켜 간다. 파일은 확장자 앞에 " (n)"을 붙인다.
-	static string Unique(string folder, string from, bool isFolder) {
+	internal static string Unique(string folder, string from, bool isFolder) {
 		var name = Path.GetFileName(Path.TrimEndingDirectorySeparator(from));
 		var stem = isFolder ? name : Path.GetFileNameWithoutExtension(name);
 		var ext = isFolder ? "" : Path.GetExtension(name);

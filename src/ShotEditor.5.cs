@@ -273,9 +273,7 @@ public sealed partial class ShotEditor
             foreach (var image in images)
             {
                 if (ShotPainter.RenderImage(image, scene) is not { } drawn) continue;
-                // As in CopyData, an unchanged PNG goes out as its own bytes.
-                var png = scene.FileOf(image) is { MimeType: ShotFiles.Png } file && ReferenceEquals(drawn, ShotImages.Get(file, 0))
-                    ? file.Bytes : ShotPainter.EncodePng(drawn);
+                var png = PngOf(scene, image, drawn);
                 var path = Path.Combine(folder, $"board_img_{paths.Count + 1:0000}.png");
                 File.WriteAllBytes(path, png);
                 paths.Add(path);

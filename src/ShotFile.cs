@@ -261,11 +261,6 @@ public static class ShotFile
     public static string ClearOfChange(string path, (long, DateTime)? stamp)
     {
         if (Stamp(path) is not { } now || now == stamp) return path;
-        var folder = Path.GetDirectoryName(Path.GetFullPath(path))!;
-        var stem = Path.GetFileNameWithoutExtension(path);
-        var ext = Path.GetExtension(path);
-        var chosen = path;
-        for (var n = 2; File.Exists(chosen) || Directory.Exists(chosen); ++n) chosen = Path.Combine(folder, stem + " (" + n + ")" + ext);
-        return chosen;
+        return LibraryFiles.Unique(Path.GetDirectoryName(Path.GetFullPath(path))!, path, false);
     }
 }
