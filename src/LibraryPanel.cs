@@ -23,6 +23,8 @@ public sealed class LibraryPanel : DockPanel
 
     readonly Action<string> _open;
     readonly Action<string> _notice;
+    /// <summary>A file or folder was renamed or moved, from and to; the window follows it with what it has open.</summary>
+    public event Action<string, string>? Moved;
     readonly LibraryState _state;
     readonly ThumbCache _thumbs;
     readonly ListBox _list = new() { SelectionMode = SelectionMode.Extended, AllowDrop = true };
@@ -296,8 +298,21 @@ public sealed class LibraryPanel : DockPanel
         Change(() =>
         {
             foreach (var board in Boards(path)) ShotBoards.Forget(board);
-            _state.Moved(path, LibraryFiles.Rename(path, name));
+            var to = LibraryFiles.Rename(path, name);
+            _state.Moved(path, to);
+            Follow(path, to);
         });
+    }
+
+    /// <summary>Open boards at or under a moved path take their new paths and are watched again, as an opened board is.</summary>
+    void Follow(string from, string to)
+    {
+        foreach (var board in Boards(to))
+        {
+            ShotWorkspace.Moved(Path.Combine(from, Path.GetRelativePath(to, board)), board);
+            ShotBoards.Opened(board);
+        }
+        Moved?.Invoke(from, to);
     }
 
     void NewFolder()
@@ -418,6 +433,7 @@ public sealed class LibraryPanel : DockPanel
         var folder = row.Node.FullPath;
         var done = await Task.Run(() => copy ? LibraryFiles.CopyInto(paths, folder) : LibraryFiles.MoveInto(paths, folder));
         if (!copy) _state.Moved(done.Where(o => o.Error is null).Select(o => (o.From, o.To)).ToList());
+        if (!copy) foreach (var moved in done.Where(o => o.Error is null)) Follow(moved.From, moved.To);
         var failed = done.Where(o => o.Error is not null).ToList();
         if (failed.Count > 0)
             _notice(Path.GetFileName(Path.TrimEndingDirectorySeparator(failed[0].From)) + " · " + failed[0].Error

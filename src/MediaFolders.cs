@@ -13,7 +13,7 @@ public static class MediaFolders
 	public static bool IsListedVideo(string path) => ListedVideoExtensions.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
 
 	// 영상을 옮긴 뒤 부른다. 곁 파일은 영상 곁에서 확장자만 다른 같은 이름의 파일이다(clip.mp4 의 clip.srt,
-	// clip.xmp). 목록에 드는 그림과 영상은 제 항목이라 따라가지 않는다. 받는 쪽에 같은 이름이 있거나 옮기지
+	// clip.xmp). 목록에 드는 그림과 영상, 보드(.axb)는 제 항목이라 따라가지 않는다. 받는 쪽에 같은 이름이 있거나 옮기지
 	// 못한 곁 파일은 그 자리에 두고 기록만 남긴다. moved 를 주면 옮긴 곁 파일을 (원래, 새) 경로로 적는다.
 	public static void MoveCompanions(string from, string to, List<(string From, string To)>? moved) {
 		var folder = Path.GetDirectoryName(Path.GetFullPath(from));
@@ -22,7 +22,8 @@ public static class MediaFolders
 		var stem = Path.GetFileNameWithoutExtension(from);
 		foreach (var file in Directory.EnumerateFiles(folder).ToList()) {
 			if (!string.Equals(Path.GetFileNameWithoutExtension(file), stem, StringComparison.OrdinalIgnoreCase)
-			    || IsListedVideo(file) || ListedImageExtensions.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase)) continue;
+			    || IsListedVideo(file) || ListedImageExtensions.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase)
+			    || string.Equals(Path.GetExtension(file), ".axb", StringComparison.OrdinalIgnoreCase)) continue;
 			var dest = Path.Combine(target, Path.GetFileNameWithoutExtension(to) + Path.GetExtension(file));
 			try {
 				File.Move(file, dest, false);

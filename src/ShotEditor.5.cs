@@ -134,9 +134,9 @@ public sealed partial class ShotEditor
     private IEnumerable<ShotElement> LayoutBound(IReadOnlyList<ShotElement> changed)
     {
         var session = Session!;
-        // Changed elements come first; labels moved alongside them follow, skipped when already
-        // among the changed ones.
-        foreach (var line in changed) yield return line;
+        // Only the labels moved alongside the changed elements, skipped when already among them.
+        // Callers add these to the list they pass, so it is read from a copy.
+        changed = [.. changed];
         var moved = changed.Select(e => e.Id).ToHashSet();
         foreach (var element in changed)
             if (element.IsLinear && TextOver(element, session.Scene) is { } over && !moved.Contains(over.Id))

@@ -93,9 +93,9 @@ public sealed class LibraryTests : IDisposable
         Assert.Throws<FileNotFoundException>(() => LibraryFiles.Rename(png, "d"));
 
         var clip = Put("clip.mp4");
-        Put("clip.srt"); Put("clip.png"); Put("clipper.srt");
+        Put("clip.srt"); Put("clip.png"); Put("clip.axb"); Put("clipper.srt");
         Assert.Equal(Path.Combine(_root, "trip.mp4"), LibraryFiles.Rename(clip, "trip"));
-        Assert.Equal(["b.png", "c.png", "clip.png", "clipper.srt", "trip.mp4", "trip.srt"], Directory.GetFiles(_root).Select(Path.GetFileName).Order());
+        Assert.Equal(["b.png", "c.png", "clip.axb", "clip.png", "clipper.srt", "trip.mp4", "trip.srt"], Directory.GetFiles(_root).Select(Path.GetFileName).Order());
     }
 
     [Fact]
