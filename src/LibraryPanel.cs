@@ -297,8 +297,11 @@ public sealed class LibraryPanel : DockPanel
         if (Ask("이름 바꾸기", Path.GetFileName(path)) is not { } name) return;
         Change(() =>
         {
-            foreach (var board in Boards(path)) ShotBoards.Forget(board);
-            var to = LibraryFiles.Rename(path, name);
+            var boards = Boards(path).ToList();
+            foreach (var board in boards) ShotBoards.Forget(board);
+            string to;
+            try { to = LibraryFiles.Rename(path, name); }
+            catch { Watch(boards); throw; }
             _state.Moved(path, to);
             Follow(path, to);
         });
@@ -313,6 +316,12 @@ public sealed class LibraryPanel : DockPanel
             ShotBoards.Opened(board);
         }
         Moved?.Invoke(from, to);
+    }
+
+    /// <summary>Boards let go for a rename or move that did not happen are watched again where they still lie.</summary>
+    static void Watch(IEnumerable<string> boards)
+    {
+        foreach (var board in boards) ShotBoards.Opened(board);
     }
 
     void NewFolder()
@@ -419,9 +428,11 @@ public sealed class LibraryPanel : DockPanel
             Rebuild();
             return;
         }
+        List<string> boards;
         try
         {
-            foreach (var board in paths.SelectMany(Boards))
+            boards = paths.SelectMany(Boards).ToList();
+            foreach (var board in boards)
                 if (copy) ShotBoards.WaitWrites(board);
                 else ShotBoards.Forget(board);
         }
@@ -434,6 +445,7 @@ public sealed class LibraryPanel : DockPanel
         var done = await Task.Run(() => copy ? LibraryFiles.CopyInto(paths, folder) : LibraryFiles.MoveInto(paths, folder));
         if (!copy) _state.Moved(done.Where(o => o.Error is null).Select(o => (o.From, o.To)).ToList());
         if (!copy) foreach (var moved in done.Where(o => o.Error is null)) Follow(moved.From, moved.To);
+        if (!copy) Watch(boards.Where(b => !done.Any(o => o.Error is null && LibraryFiles.Inside(o.From, b))));
         var failed = done.Where(o => o.Error is not null).ToList();
         if (failed.Count > 0)
             _notice(Path.GetFileName(Path.TrimEndingDirectorySeparator(failed[0].From)) + " · " + failed[0].Error
