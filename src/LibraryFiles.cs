@@ -284,15 +284,19 @@ public static class LibraryFiles
 			// paste_img_20240101_120000_0002.png as the second paste.
 			var path = Path.Combine(folder, stem + "_" + n.ToString("0000") + ".png");
 			if (File.Exists(path)) continue;
+			FileStream fs = null;
 			try {
 				// CreateNew fails if the file appeared after the exists check, so an existing file
 				// is never overwritten.
-				using (var fs = new FileStream(path, FileMode.CreateNew, FileAccess.Write)) {
+				using (fs = new FileStream(path, FileMode.CreateNew, FileAccess.Write)) {
 					fs.Write(png);
 				}
 				return path;
-			} catch (IOException) when (File.Exists(path)) {  // 그 사이에 다른 곳이 채갔으면 다음 번호로
+			} catch (IOException) when (fs == null && File.Exists(path)) {  // 그 사이에 다른 곳이 채갔으면 다음 번호로
 				continue;
+			} catch when (fs != null) {  // 쓰다 실패한 것(디스크가 참)은 이름 충돌이 아니다: 반쯤 쓴 파일을 지우고 알린다
+				File.Delete(path);
+				throw;
 			}
 		}
 	}

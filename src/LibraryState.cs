@@ -182,27 +182,29 @@ public sealed class LibraryState
         }
         if (wanted.Count == 0) return;
 
-        foreach (var (key, stars) in _ratings.ToList())
+        // Every moved key is taken out before any is written, so a destination that is itself a
+        // moved source (a swap or a chain) keeps what was moved into it.
+        var ratings = _ratings.Where(p => Into(p.Key, wanted) != null).ToList();
+        foreach (var (key, _) in ratings) _ratings.Remove(key);
+        foreach (var (key, stars) in ratings)
         {
             var moved = Into(key, wanted);
-            if (moved == null) continue;
-            _ratings.Remove(key);
             _ratings[moved] = stars;
             Dirty = true;
         }
-        foreach (var key in _open.ToList())
+        var open = _open.Where(k => Into(k, wanted) != null).ToList();
+        _open.ExceptWith(open);
+        foreach (var key in open)
         {
             var moved = Into(key, wanted);
-            if (moved == null) continue;
-            _open.Remove(key);
             _open.Add(moved);
             Dirty = true;
         }
-        foreach (var (key, names) in _order.ToList())
+        var orders = _order.Where(p => Into(p.Key, wanted) != null).ToList();
+        foreach (var (key, _) in orders) _order.Remove(key);
+        foreach (var (key, names) in orders)
         {
             var moved = Into(key, wanted);
-            if (moved == null) continue;
-            _order.Remove(key);
             // The same list object moves to the new key, so the parent-listing rename below does
             // not depend on which key it is stored under.
             _order[moved] = names;
@@ -210,7 +212,9 @@ public sealed class LibraryState
         }
 
         // A rename within the same folder keeps its place in that folder's
-        // chosen order: the old name in the parent's listing becomes the new one.
+        // chosen order: the old name in the parent's listing becomes the new one. Names are matched
+        // in the listings as they were, so a swap does not rename one entry twice.
+        var listed = _order.ToDictionary(p => p.Key, p => p.Value.ToList(), Keys);
         foreach (var (from, to) in wanted)
         {
             // A top-level entry has "" as its parent, so renames at the top level also update the
@@ -223,7 +227,7 @@ public sealed class LibraryState
                 var oldName = NameOf(from);
                 var newName = NameOf(to);
                 for (var i = 0; i < names.Count; i++)
-                    if (Keys.Equals(names[i], oldName))
+                    if (Keys.Equals(listed[before][i], oldName))
                     {
                         names[i] = newName;
                         Dirty = true;
@@ -498,23 +502,23 @@ public sealed class LibraryState
         // Dirty set, so the next Save tries the merge again instead of overwriting what is on
         // disk.
         if (disk == null) return;
-        // Take makes the merged result both the live state and the new base. The next Save then
-        // compares only against what was last written, and changes already applied are not applied
-        // twice.
-        Take(Merge(disk));
+        // The merged result becomes both the live state and the new base only once it is written.
+        // The next Save then compares only against what was last written, and changes already
+        // applied are not applied twice; a failed write keeps the old base, so they stay pending.
+        var merged = Merge(disk);
 
         var json = new JsonObject
         {
-            ["ratings"] = new JsonObject(_ratings
+            ["ratings"] = new JsonObject(merged.Ratings
                 .OrderBy(p => p.Key, Keys)
                 .Select(p => KeyValuePair.Create(
                     p.Key, (JsonNode)p.Value))),
             ["open"] = new JsonArray(
-                _open.OrderBy(k => k, Keys)
+                merged.Open.OrderBy(k => k, Keys)
                     .Select(k => (JsonNode)k)
                     .ToArray()),
             ["order"] = new JsonObject(
-                _order.Where(p => p.Value.Count > 0)
+                merged.Order.Where(p => p.Value.Count > 0)
                     .OrderBy(p => p.Key, Keys)
                     .Select(p => KeyValuePair.Create(p.Key,
                         (JsonNode)new JsonArray(p.Value
@@ -533,8 +537,9 @@ public sealed class LibraryState
             // corrected the next time the state is saved.
             File.SetAttributes(FilePath,
                 File.GetAttributes(FilePath) | FileAttributes.Hidden);
-            // Cleared only after the write and the attribute change both succeed. A failed write
-            // keeps the changes pending for the next Save.
+            // Taken and cleared only after the write and the attribute change both succeed. A
+            // failed write keeps the changes pending for the next Save.
+            Take(merged);
             Dirty = false;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }

@@ -184,6 +184,19 @@ public sealed class LibraryTests : IDisposable
         state.Restored(Path.Combine(_root, "c"));
         Assert.Equal((5, true), (state.Rating(Path.Combine(_root, "c", "x.png")), state.IsOpen("c")));
         Assert.Equal(["x.png"], state.Order("c"));
+
+        // A swap: each destination is the other's source.
+        string b = Path.Combine(_root, "b"), c = Path.Combine(_root, "c");
+        state.SetRating(b, 2);
+        state.SetRating(c, 4);
+        state.SetOpen("b", true);
+        state.SetOrder("b", ["y.png"]);
+        state.Moved([(b, c), (c, b)]);
+        Assert.Equal((4, 2, 5), (state.Rating(b), state.Rating(c), state.Rating(Path.Combine(b, "x.png"))));
+        Assert.Equal((true, true), (state.IsOpen("b"), state.IsOpen("c")));
+        Assert.Equal(["x.png"], state.Order("b"));
+        Assert.Equal(["y.png"], state.Order("c"));
+        Assert.Equal(["c", "b"], state.Order(""));
     }
 
     [Fact]
@@ -212,6 +225,15 @@ public sealed class LibraryTests : IDisposable
         Assert.Equal((5, 2, 0), (merged.Rating(P("a.png")), merged.Rating(P("b.png")), merged.Rating(P("gone.png"))));
         Assert.Equal(["z", "y"], merged.Order(""));
         Assert.False(merged.AnyOpen);
+
+        // A write that fails keeps the edit for the next Save.
+        merged.SetRating(P("c.png"), 4);
+        File.Delete(merged.FilePath);
+        Directory.CreateDirectory(merged.FilePath);
+        merged.Save();
+        Directory.Delete(merged.FilePath);
+        merged.Save();
+        Assert.Equal(4, Open().Rating(P("c.png")));
     }
 
     [Fact]
