@@ -190,7 +190,9 @@ public sealed partial class ShotEditor
       ShotElement next = current with
       {
         Points = points,
-        Pressures = ImmutableArray<float>.Empty,
+        // A pencil stroke keeps its pressures, the stylus's or those taken from the pen's speed, and
+        // draws as a ribbon; the soft brush and the highlighter draw without them.
+        Pressures = Kind == ShotKind.Freedraw && Tip == null ? _pressures.ToImmutable() : ImmutableArray<float>.Empty,
         Width = bounds.Width,
         Height = bounds.Height,
       };

@@ -176,11 +176,13 @@ public static class ShotGeometry
     // The visible extent of the board, which the image saves: the ink, padded.
     public static Box BoardFrame(ShotScene scene)
     {
-        // An empty board still exports a 64×64 frame at the origin.
-        if (scene.Elements.IsEmpty) return new Box(0, 0, 64, 64);
+        // An empty board, or one with only hidden elements, still exports a 64×64 frame at the
+        // origin. Hidden elements are not drawn, so they don't reach the frame.
+        if (scene.Elements.All(e => e.Hidden)) return new Box(0, 0, 64, 64);
         Box? union = null;
         foreach (var e in scene.Elements)
         {
+            if (e.Hidden) continue;
             var b = PaintBounds(e);
             union = union is { } u ? u.Union(b) : b;
         }
@@ -290,8 +292,9 @@ public static class ShotGeometry
         // An element already selected is hit anywhere inside its box.
         if (selected && box.Inflate(tolerance).Contains(p)) return true;
         // A cheap reject before the per-kind tests. Arrow heads extend past the box, so the reject
-        // box grows by the head length.
-        if (!box.Inflate(tolerance + (HasHeads(e) ? ArrowHeadLength(e) : 0)).Contains(p)) return false;
+        // box grows by the head length, and a highlighter's by the half width its hit area adds.
+        if (!box.Inflate(tolerance + (HasHeads(e) ? ArrowHeadLength(e) : 0)
+            + (e.Kind == ShotKind.Highlighter ? e.Style.StrokeWidth / 2 : 0)).Contains(p)) return false;
         switch (e.Kind)
         {
             case ShotKind.Text or ShotKind.Mosaic or ShotKind.Step or ShotKind.Image:

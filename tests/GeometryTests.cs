@@ -63,9 +63,10 @@ public class GeometryTests
     [InlineData(ShotKind.Diamond, true, 0, 10, 10, false)]
     [InlineData(ShotKind.Line, false, 0, 50, 51, true)]
     [InlineData(ShotKind.Line, false, 0, 50, 60, false)]
+    [InlineData(ShotKind.Highlighter, false, 0, -3, 0, true)]
     public void HitFollowsTheOutlineFillAndTurn(ShotKind kind, bool filled, double degrees, double x, double y, bool hit)
     {
-        var e = kind == ShotKind.Line ? Make.Line("e", new(0, 0), new(100, 100))
+        var e = kind is ShotKind.Line or ShotKind.Highlighter ? Make.Line("e", new(0, 0), new(100, 100)) with { Kind = kind }
             : Make.Rect("e", 0, 0, 100, 100) with { Kind = kind };
         e = e with { Angle = degrees * Math.PI / 180, Style = new() { Fill = filled ? new(0xFF000000) : default } };
         if (degrees != 0) e = e with { Height = 20 };
