@@ -176,18 +176,19 @@ public static class ShotGeometry
     // The visible extent of the board, which the image saves: the ink, padded.
     public static Box BoardFrame(ShotScene scene)
     {
-        // An empty board, or one with only hidden elements, still exports a 64×64 frame at the
-        // origin. Hidden elements are not drawn, so they don't reach the frame.
-        if (scene.Elements.All(e => e.Hidden)) return new Box(0, 0, 64, 64);
         Box? union = null;
         foreach (var e in scene.Elements)
         {
+            // Hidden elements are not drawn, so they don't reach the frame.
             if (e.Hidden) continue;
             var b = PaintBounds(e);
             union = union is { } u ? u.Union(b) : b;
         }
+        // A board with no drawn element, empty or all hidden, still exports a 64×64 frame at the
+        // origin.
+        if (union is not { } ink) return new Box(0, 0, 64, 64);
         // Pads the union of the ink by 32 on every side.
-        var box = union!.Value.Inflate(32);
+        var box = ink.Inflate(32);
         // Out to whole pixels: the padding already decides what is kept, and the element
         // boxes carry float noise that would otherwise land as blank edge pixels.
         var left = Math.Floor(box.X);
