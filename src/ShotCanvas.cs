@@ -113,13 +113,13 @@ public sealed class ShotCanvas : FrameworkElement
             DrawBaseLayer(scene);
 
         int drawn = 0;
-        bool imageVisible = false;
+        bool imageChanged = false;
         if (change.Changed.Count > 0)
             foreach (var element in scene.Elements)
             {
                 if (!change.Changed.Contains(element.Id)) continue;
                 drawn++;
-                imageVisible |= element.IsImage;
+                imageChanged |= element.IsImage;
                 Redraw(element);
             }
 
@@ -135,8 +135,8 @@ public sealed class ShotCanvas : FrameworkElement
 
                 // The cached element is preferred so an image that was drawn is still known to be
                 // an image after it leaves the scene.
-                var h = _bounds.TryGetValue(id, out var prior) ? prior.E : change.Before.Find(id);
-                imageVisible |= h?.IsImage is true;
+                var removed = _bounds.TryGetValue(id, out var prior) ? prior.E : change.Before.Find(id);
+                imageChanged |= removed?.IsImage is true;
                 _culled.Remove(id); _levels.Remove(id); _bounds.Remove(id); _steps.Remove(id);
                 _paint.Forget(id);
                 if (_visuals.Remove(id, out var visual)) _elements.Children.Remove(visual);
@@ -148,7 +148,7 @@ public sealed class ShotCanvas : FrameworkElement
         if (change.OrderChanged) Renumber(scene, change.Changed);
 
         // Mosaics are redrawn only on a board, and only when order or an image changed.
-        if (scene.IsBoard && (change.OrderChanged || imageVisible) && scene.Elements.Any(m => m.Kind == ShotKind.Mosaic))
+        if (scene.IsBoard && (change.OrderChanged || imageChanged) && scene.Elements.Any(m => m.Kind == ShotKind.Mosaic))
         {
             // A mosaic pixelates what lies beneath it, so a reorder or a changed image redraws the other mosaics too.
             foreach (var m in scene.Elements)
@@ -204,15 +204,15 @@ public sealed class ShotCanvas : FrameworkElement
     /// <summary>A checker shows through where the frame reaches past the base or the base is cleared.</summary>
     private static DrawingBrush MakeChecker()
     {
-        var a = Freeze(new SolidColorBrush(Color.FromRgb(0x2A, 0x2A, 0x2A)));
-        var b = Freeze(new SolidColorBrush(Color.FromRgb(0x3A, 0x3A, 0x3A)));
+        var dark = Freeze(new SolidColorBrush(Color.FromRgb(0x2A, 0x2A, 0x2A)));
+        var light = Freeze(new SolidColorBrush(Color.FromRgb(0x3A, 0x3A, 0x3A)));
         var group = new DrawingGroup();
         using (var dc = group.Open())
         {
-            dc.DrawRectangle(a, null, new Rect(0, 0, 32, 32));
+            dc.DrawRectangle(dark, null, new Rect(0, 0, 32, 32));
             // Two 16-pixel squares over a 32-pixel tile make the checker, tiled in absolute units.
-            dc.DrawRectangle(b, null, new Rect(0, 0, 16, 16));
-            dc.DrawRectangle(b, null, new Rect(16, 16, 16, 16));
+            dc.DrawRectangle(light, null, new Rect(0, 0, 16, 16));
+            dc.DrawRectangle(light, null, new Rect(16, 16, 16, 16));
         }
         return Freeze(new DrawingBrush(group)
         {
@@ -258,11 +258,11 @@ public sealed class ShotCanvas : FrameworkElement
     /// <summary>Counter badges number across each other, so retyping one must restamp the rest; the drawn-set is just to avoid a repaint.</summary>
     private void Renumber(ShotScene scene, IReadOnlySet<string>? drawn)
     {
-        var step = ShotGeometry.StepNumbers(scene);
+        var numbers = ShotGeometry.StepNumbers(scene);
         foreach (var e in scene.Elements)
             if (e.Kind == ShotKind.Step)
             {
-                int n = step[e.Id];
+                int n = numbers[e.Id];
                 bool same = _steps.TryGetValue(e.Id, out int known) && known == n;
                 _steps[e.Id] = n;
                 // A step whose number changed is redrawn unless it was already drawn in this
@@ -432,7 +432,7 @@ public sealed class ShotCanvas : FrameworkElement
     public Point ToScreen(Vec2 scene) => new(scene.X * Zoom + Pan.X, scene.Y * Zoom + Pan.Y);
 
     /// <summary>Fits the frame into the window with a margin, no closer than <paramref name="maxZoom"/>; an empty board shows at full size.</summary>
-    public void FitToView(double maxZoom = 30)
+    public void FitToView(double maxZoom = MaxZoom)
     {
         if (_session is null || ActualWidth <= 0 || ActualHeight <= 0) return;
         var scene = _session.Scene;

@@ -119,18 +119,18 @@ internal static class ShotCursors
     internal static (byte[] Bgra, int Side, int Hot) Precise(double scale)
     {
         // At scale 1 the gap is 3, outer is 6, the side is 15 and the hotspot is 7.
-        var small = Math.Max(3, (int)Math.Round(3 * scale));                // the gap
-        var outer = small + Math.Max(3, (int)Math.Round(4 * scale));        // the arms' ends
+        var gap = Math.Max(3, (int)Math.Round(3 * scale));                  // the gap
+        var outer = gap + Math.Max(3, (int)Math.Round(4 * scale));        // the arms' ends
         // The + 3 leaves the centre pixel and a 1-pixel white margin on each side.
         var side = outer * 2 + 3;
         var hot = outer + 1;
         Rect[] dots =
         {
             new Rect(hot, hot, 1, 1),
-            new Rect(hot, hot - outer, 1, outer - small + 1),
-            new Rect(hot, hot + small, 1, outer - small + 1),
-            new Rect(hot - outer, hot, outer - small + 1, 1),
-            new Rect(hot + small, hot, outer - small + 1, 1),
+            new Rect(hot, hot - outer, 1, outer - gap + 1),
+            new Rect(hot, hot + gap, 1, outer - gap + 1),
+            new Rect(hot - outer, hot, outer - gap + 1, 1),
+            new Rect(hot + gap, hot, outer - gap + 1, 1),
         };
 
         var art = new DrawingVisual();

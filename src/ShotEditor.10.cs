@@ -91,8 +91,8 @@ public sealed partial class ShotEditor {
 				return;
 			}
 			// A cancel with a saved earlier area puts that area back instead of clearing it.
-			if (cancel && Before is var (b, ring, inverted)) {
-				editor.PutArea((b, ring, inverted));
+			if (cancel && Before is var (from, rings, inverted)) {
+				editor.PutArea((from, rings, inverted));
 				return;
 			}
 			// An area under two pixels is dropped. If the pointer never moved, the area is cleared
@@ -105,8 +105,8 @@ public sealed partial class ShotEditor {
 					editor.Select(_taken);
 				return;
 			}
-			var square = editor._area.Value;
-			editor.Notice?.Invoke($"영역 {square.Width:0} × {square.Height:0} · Shift 더하기 · Alt 빼기 · Alt+Delete 전경색 · Ctrl+Delete 배경색 채우기 · Ctrl+Alt+끌기 그림 복사 · Ctrl+C 클립보드로 · Ctrl+Shift+I 반전 · Esc 풀기");
+			var area = editor._area.Value;
+			editor.Notice?.Invoke($"영역 {area.Width:0} × {area.Height:0} · Shift 더하기 · Alt 빼기 · Alt+Delete 전경색 · Ctrl+Delete 배경색 채우기 · Ctrl+Alt+끌기 그림 복사 · Ctrl+C 클립보드로 · Ctrl+Shift+I 반전 · Esc 풀기");
 			editor._canvas.InvalidateOverlay();
 		}
 
@@ -147,8 +147,8 @@ public sealed partial class ShotEditor {
 					editor.CombineLasso(Points, Mode);
 				return;
 			}
-			if (cancel && Before is var (b, ring, inverted)) {
-				editor.PutArea((b, ring, inverted));
+			if (cancel && Before is var (from, rings, inverted)) {
+				editor.PutArea((from, rings, inverted));
 				return;
 			}
 			if (cancel || !Moved) {
@@ -164,8 +164,8 @@ public sealed partial class ShotEditor {
 				editor.DropArea();
 				return;
 			}
-			var square = editor._area.Value;
-			editor.Notice?.Invoke($"올가미 영역 {square.Width:0} × {square.Height:0} · Shift 더하기 · Alt 빼기 · Alt+Delete 전경색 · Ctrl+Delete 배경색 채우기 · Ctrl+Alt+끌기 그림 복사 · Ctrl+Shift+I 반전 · Esc 풀기");
+			var area = editor._area.Value;
+			editor.Notice?.Invoke($"올가미 영역 {area.Width:0} × {area.Height:0} · Shift 더하기 · Alt 빼기 · Alt+Delete 전경색 · Ctrl+Delete 배경색 채우기 · Ctrl+Alt+끌기 그림 복사 · Ctrl+Shift+I 반전 · Esc 풀기");
 		}
 
 		public override Cursor Cursor => Cursors.Cross;
@@ -223,12 +223,12 @@ public sealed partial class ShotEditor {
 				// Edges keep at least four pixels between them. When the image itself is smaller
 				// than four pixels, the minimum is the image size, so Clamp still gets a valid
 				// range.
-				var min = Math.Min(4, scene.BaseWidth);
-				var minHeight = Math.Min(4, scene.BaseHeight);
-				if (Grip.Left) x = Math.Clamp(x + dx, 0, Math.Max(0, right - min));
+				var minWidth = Math.Min(CropMinSize, scene.BaseWidth);
+				var minHeight = Math.Min(CropMinSize, scene.BaseHeight);
+				if (Grip.Left) x = Math.Clamp(x + dx, 0, Math.Max(0, right - minWidth));
 				// The lower bound is capped at BaseWidth so that it never goes above the upper
 				// bound.
-				if (Grip.Right) right = Math.Clamp(right + dx, Math.Min(x + min, scene.BaseWidth), scene.BaseWidth);
+				if (Grip.Right) right = Math.Clamp(right + dx, Math.Min(x + minWidth, scene.BaseWidth), scene.BaseWidth);
 				if (Grip.Top) y = Math.Clamp(y + dy, 0, Math.Max(0, bottom - minHeight));
 				if (Grip.Bottom) bottom = Math.Clamp(bottom + dy, Math.Min(y + minHeight, scene.BaseHeight), scene.BaseHeight);
 			}
@@ -254,10 +254,10 @@ public sealed partial class ShotEditor {
 				var s = SourcePoint(From, File, p);
 				return new Vec2(Math.Clamp(s.X, crop.X, crop.Right), Math.Clamp(s.Y, crop.Y, crop.Bottom));
 			}
-			var b = Box.FromPoints(Clamp(Start), Clamp(at));
+			var box = Box.FromPoints(Clamp(Start), Clamp(at));
 			// A box under four source pixels is ignored, and the last valid crop stays.
-			if (b.Width < 4 || b.Height < 4) return;
-			var next = ShotGeometry.CropImage(From, File, b);
+			if (box.Width < 4 || box.Height < 4) return;
+			var next = ShotGeometry.CropImage(From, File, box);
 			// Each move replaces the element again under Eventually capture. This looks meant to
 			// gather the drag into one undo step, which the shown code does not prove.
 			editor.Session!.Do(scene => ShotEdits.Replace(scene, [next]), ShotCapture.Eventually);

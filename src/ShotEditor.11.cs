@@ -256,8 +256,8 @@ public sealed partial class ShotEditor
       ShotScene scene = editor.Session.Scene;
       // Both corners are clamped to the base image before rounding, so the crop box never extends
       // past the image and has whole-pixel edges.
-      Vec2 from = new Vec2(Math.Clamp(Start.X, 0d, (double)scene.BaseWidth), Math.Clamp(Start.Y, 0d, (double)scene.BaseHeight));
-      Vec2 to = new Vec2(Math.Clamp(at.X, 0d, (double)scene.BaseWidth), Math.Clamp(at.Y, 0d, (double)scene.BaseHeight));
+      Vec2 from = new Vec2(Math.Clamp(Start.X, 0d, scene.BaseWidth), Math.Clamp(Start.Y, 0d, scene.BaseHeight));
+      Vec2 to = new Vec2(Math.Clamp(at.X, 0d, scene.BaseWidth), Math.Clamp(at.Y, 0d, scene.BaseHeight));
       Box raw = Box.FromPoints(from, to);
       double left = Math.Round(raw.X);
       double top = Math.Round(raw.Y);
@@ -284,7 +284,7 @@ public sealed partial class ShotEditor
 
       // Boxes under 4 by 4 are discarded as accidental drags and leave any earlier crop draft
       // untouched.
-      if (Area is not { Width: >= 4d, Height: >= 4d } area)
+      if (Area is not { Width: >= CropMinSize, Height: >= CropMinSize } area)
       {
         return;
       }
@@ -384,7 +384,7 @@ public sealed partial class ShotEditor
       double bottom = _from.Bottom;
       // The snap distance is 8 screen pixels, converted to scene units; the zoom is floored to
       // avoid dividing by zero.
-      double reach = 8d / Math.Max(1e-06, editor._canvas.Zoom);
+      double reach = FrameSnap / Math.Max(1e-06, editor._canvas.Zoom);
       if (_corner.Sx < 0)
       {
         // Each dragged edge snaps to the base image edge when within reach and is kept at least 1

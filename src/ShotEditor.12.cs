@@ -231,9 +231,9 @@ namespace EVRARO.Shot {
 					var common = ShotGeometry.CommonBounds(From);
 					//Side handles on images skip the constraint - images keep proportions by default
 					var keepRatio = From.Any(x => x.IsImage) && !IsSide(Handle) ? !ratio : ratio;
-					var (box2, flipping, flippingY) = ShotGeometry.Resize(common, 0, Handle, at, keepRatio, center);
-					next = From.Select(e => ShotGeometry.FitInGroup(e, common, box2,
-						flipping, flippingY)).ToList();
+					var (target, flipX, flipY) = ShotGeometry.Resize(common, 0, Handle, at, keepRatio, center);
+					next = From.Select(e => ShotGeometry.FitInGroup(e, common, target,
+						flipX, flipY)).ToList();
 				}
 				// Bound text is laid out again for the resized containers within the same edit.
 				next.AddRange(editor.LayoutBound(next));
@@ -304,15 +304,15 @@ namespace EVRARO.Shot {
 			public override void Move(ShotEditor editor, Vec2 at, Point screen) {
 				var area = Box.FromPoints(Start, at);
 				editor._marquee = area;
-				var edit = editor.Session!;
+				var session = editor.Session!;
 				// Only top-level, visible, unlocked elements whose rotated bounds lie fully inside
 				// the band are selected, each expanded to its group.
-				var hit = edit.Scene.Elements.Where(e => !e.Locked && !e.Hidden && e.ContainerId is null
+				var hit = session.Scene.Elements.Where(e => !e.Locked && !e.Hidden && e.ContainerId is null
 						&& area.Contains(ShotGeometry.RotatedBounds(e)))
 					.SelectMany(e => editor.Expand(e)).ToHashSet();
 				// An additive marquee is recomputed from the starting selection on every move, so
 				// shrinking the band deselects again.
-				edit.Select(Additive ? Base.Union(hit) : hit);
+				session.Select(Additive ? Base.Union(hit) : hit);
 			}
 			public override void End(ShotEditor editor, Vec2 at, bool cancel) {
 				editor._marquee = null;

@@ -136,8 +136,8 @@ public sealed partial class ShotEditor
     private void PaintLiftDraft(DrawingContext dc)
     {
         if (_liftDraft is not { } draft) return;
-        var at = draft.Item2;
-        dc.DrawImage(draft.Item1, new Rect(at.X + _liftOffset.X, at.Y + _liftOffset.Y, at.Width, at.Height));
+        var at = draft.box;
+        dc.DrawImage(draft.picture, new Rect(at.X + _liftOffset.X, at.Y + _liftOffset.Y, at.Width, at.Height));
     }
 
     /// <summary>
@@ -150,9 +150,9 @@ public sealed partial class ShotEditor
         if (checkInk && !HasInk(picture))
             return (null, 0);
         var png = ShotPainter.EncodePng(picture);
-        if (png.Length > 64L * 1024 * 1024 && !last)
+        if (png.Length > ShotFiles.MaxFileBytes && !last)
             return (null, png.Length);
-        var file = ShotImageFile.Create(png, "image/png", picture.PixelWidth, picture.PixelHeight);
+        var file = ShotImageFile.Create(png, ShotFiles.Png, picture.PixelWidth, picture.PixelHeight);
         ShotImages.Hold(file, picture);
         return (file, png.Length);
     }
@@ -434,8 +434,8 @@ public sealed partial class ShotEditor
     {
         if (Session is not { } s) return;
         var targets = MaskTargets(s).ToList();
-        var picked = targets.Any(id => s.Scene.Find(id)?.Mask != null);
-        s.Do(scene => picked
+        var anyMasked = targets.Any(id => s.Scene.Find(id)?.Mask != null);
+        s.Do(scene => anyMasked
             ? ShotEdits.ClearMask(scene, targets)
             : scene.BaseMask != null ? scene with { BaseMask = null } : scene, ShotCapture.Immediately);
     }
@@ -444,15 +444,15 @@ public sealed partial class ShotEditor
     {
         if (Busy || Session is not { } s || ChosenArea() is not { } chosen) return;
         CommitText();
-        var (may, force) = EraseTarget(s.Scene, chosen);
+        var (may, layers) = EraseTarget(s.Scene, chosen);
         if (!may || RingsOf(chosen) is not { Length: > 0 } hole) return;
-        s.Do(scene => AddHole(scene, force, hole), ShotCapture.Immediately);
+        s.Do(scene => AddHole(scene, layers, hole), ShotCapture.Immediately);
         // The erase target becomes the current layers when there were none, or when none of a
         // non-empty set still exists in the scene.
         if (CurrentLayers is null || !CurrentLayers.Any(id => s.Scene.Find(id) is not null) && CurrentLayers.Count > 0)
         {
-            _areaLayers = force;
-            s.ActiveLayers = force ?? [];
+            _areaLayers = layers;
+            s.ActiveLayers = layers ?? [];
         }
         Notice?.Invoke("영역 지움 · 레이어 메뉴 Clear Mask 로 되살리기 · Ctrl+Z 되돌리기");
     }

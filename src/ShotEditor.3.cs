@@ -58,7 +58,7 @@ public sealed partial class ShotEditor
         FillStyle = ShotFillStyle.Solid,
         Opacity = 100,
         StrokeAlign = ShotStrokeAlign.Center,
-        StrokeWidth = 5,
+        StrokeWidth = AreaStrokeWidth,
     };
 
     public void FillArea()
@@ -173,17 +173,17 @@ public sealed partial class ShotEditor
             return null;
         Point topLeft = _canvas.ToScreen(draft.TopLeft);
         Point bottomRight = _canvas.ToScreen(draft.BottomRight);
-        bool withinX = screen.X >= topLeft.X - 8 && screen.X <= bottomRight.X + 8;
-        bool withinY = screen.Y >= topLeft.Y - 8 && screen.Y <= bottomRight.Y + 8;
+        bool withinX = screen.X >= topLeft.X - CropGrab && screen.X <= bottomRight.X + CropGrab;
+        bool withinY = screen.Y >= topLeft.Y - CropGrab && screen.Y <= bottomRight.Y + CropGrab;
         double toLeft = Math.Abs(screen.X - topLeft.X), toRight = Math.Abs(screen.X - bottomRight.X);
         double toTop = Math.Abs(screen.Y - topLeft.Y), toBottom = Math.Abs(screen.Y - bottomRight.Y);
         // Ties between opposite edges go to left and top, so a frame too small for both grips
         // still resolves to exactly one edge. The hit band is 8 screen pixels.
         CropGrip grip = new(
-            withinY && toLeft <= 8 && toLeft <= toRight,
-            withinX && toTop <= 8 && toTop <= toBottom,
-            withinY && toRight <= 8 && toRight < toLeft,
-            withinX && toBottom <= 8 && toBottom < toTop);
+            withinY && toLeft <= CropGrab && toLeft <= toRight,
+            withinX && toTop <= CropGrab && toTop <= toBottom,
+            withinY && toRight <= CropGrab && toRight < toLeft,
+            withinX && toBottom <= CropGrab && toBottom < toTop);
         if (!grip.Inside)
             return grip;
         // Over an inside grip, only a press strictly inside the frame moves it. When the frame
@@ -533,7 +533,7 @@ public sealed partial class ShotEditor
     {
         get => _strokeScreen ?? ScreenWidth(StrokeLevel);
         // Only an explicit value is clamped. The level-based default is used until a value is set.
-        set => _strokeScreen = Math.Clamp(value, 1, StrokeMax);
+        set => _strokeScreen = Math.Clamp(value, StrokeMin, StrokeMax);
     }
 
     public double PencilSize

@@ -247,7 +247,7 @@ public sealed partial class ShotEditor
         // While a crop is being edited with the select tool, only its handles show a cross;
         // everywhere else is a plain arrow.
         if (_cropId is not null && CropTarget() is { } target && _tool == ShotTool.Select)
-            _canvas.Cursor = CropHandleAt(target.Item1, screen) is null ? Cursors.Arrow : Cursors.Cross;
+            _canvas.Cursor = CropHandleAt(target.Element, screen) is null ? Cursors.Arrow : Cursors.Cross;
         else if (_tool is ShotTool.Freedraw or ShotTool.Brush) _canvas.Cursor = BrushCursor;
         else if (KeepsDrawing) _canvas.Cursor = Cursors.Cross;
         else _canvas.Cursor = _tool switch

@@ -208,10 +208,10 @@ public sealed partial class ShotEditor
         // While images are selected and the pointer has left the board, panning stops so the
         // images can be dragged out of the window.
         if (LeavesBoard(screen) && SelectedImages().Count > 0) return;
-        var edge = EdgePanSpeed(screen, gesture.StartScreen, new Size(_canvas.ActualWidth, _canvas.ActualHeight));
-        if (edge.X == 0 && edge.Y == 0) return;
-        _canvas.PanBy(edge * -seconds);
-        _edgePanned += edge.Length * seconds;
+        var speed = EdgePanSpeed(screen, gesture.StartScreen, new Size(_canvas.ActualWidth, _canvas.ActualHeight));
+        if (speed.X == 0 && speed.Y == 0) return;
+        _canvas.PanBy(speed * -seconds);
+        _edgePanned += speed.Length * seconds;
         if (_edgePanned >= EdgePanSnapGap)
         {
             _edgePanned = 0;
@@ -358,17 +358,17 @@ public sealed partial class ShotEditor
             if (!scene.Frame.Contains(at) || px >= source!.PixelWidth || py >= source.PixelHeight)
                 return null;
         }
-        BitmapSource above;
+        BitmapSource spot;
         // With elements present the 1×1 spot is rendered with them on top; a bare image is read
         // straight from the source.
         if (source is null || scene.Elements.Length != 0)
         {
-            above = ShotPainter.Render(
+            spot = ShotPainter.Render(
                 scene with { Crop = new Box(px, py, 1, 1) }, source, null, 1);
         }
-        else above = new CroppedBitmap(source!, new Int32Rect((int)px, (int)py, 1, 1));
+        else spot = new CroppedBitmap(source!, new Int32Rect((int)px, (int)py, 1, 1));
         var pixel = new byte[4];
-        new FormatConvertedBitmap(above, PixelFormats.Bgra32, null, 0).CopyPixels(pixel, 4, 0);
+        new FormatConvertedBitmap(spot, PixelFormats.Bgra32, null, 0).CopyPixels(pixel, 4, 0);
         // A fully transparent pixel gives no colour; any other is returned opaque.
         return pixel[3] == 0 ? null : ShotColor.FromRgb(pixel[2], pixel[1], pixel[0], 255);
     }
@@ -513,11 +513,11 @@ public sealed partial class ShotEditor
             foreach (var id in chosen)
             {
                 var e = scene.Find(id);
-                var has = e is not null && HasInside(e);
+                var hasInside = e is not null && HasInside(e);
                 // Shapes with an inside get their fill changed; open freehand and highlighter
                 // strokes get their stroke changed; anything else is skipped.
-                if (e is null || (!has && e.Kind is not (ShotKind.Freedraw or ShotKind.Highlighter))) continue;
-                scene = ShotEdits.Restyle(scene, [id], style => has
+                if (e is null || (!hasInside && e.Kind is not (ShotKind.Freedraw or ShotKind.Highlighter))) continue;
+                scene = ShotEdits.Restyle(scene, [id], style => hasInside
                     ? style with { Fill = color }
                     : style with { Stroke = color });
                 var state = scene.Find(id);
@@ -602,9 +602,9 @@ public sealed partial class ShotEditor
         {
             var built = await OffUi(() => FloodPicture(rendered, frame, scale, at, color, again));
             if (built is null) return;
-            var (view, box) = built.Value;
+            var (picture, box) = built.Value;
             if (!ReferenceEquals(Session, s) || !ReferenceEquals(s.Scene, scene)) { Notice?.Invoke(FillChanged); return; }
-            AddFillPicture(view, box, () => _lastFill = (s.Scene, color, null, null, false));
+            AddFillPicture(picture, box, () => _lastFill = (s.Scene, color, null, null, false));
         }
         catch (Exception ex) when (ex is not OutOfMemoryException and not StackOverflowException)
         { CrashGuard.Log("shot-fill", ex); Notice?.Invoke("채우지 못했습니다"); }
@@ -672,11 +672,11 @@ public sealed partial class ShotEditor
                     int p = (y * cropW + x) * 4;
                     (cropBytes[p], cropBytes[p + 1], cropBytes[p + 2], cropBytes[p + 3]) = (color.B, color.G, color.R, color.A);
                 }
-        var view = BitmapSource.Create(cropW, cropH, 96, 96, PixelFormats.Bgra32, null, cropBytes, cropW * 4);
-        view.Freeze();
+        var picture = BitmapSource.Create(cropW, cropH, 96, 96, PixelFormats.Bgra32, null, cropBytes, cropW * 4);
+        picture.Freeze();
         // Crop pixels are turned back into scene units: at scale 2, a 40-pixel crop at pixel 10
         // covers 20 units starting 5 past the frame origin.
-        return (view, new Box(frame.X + left / scale, frame.Y + top / scale, cropW / scale, cropH / scale));
+        return (picture, new Box(frame.X + left / scale, frame.Y + top / scale, cropW / scale, cropH / scale));
     }
     #endregion
 }

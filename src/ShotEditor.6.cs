@@ -60,9 +60,9 @@ public sealed partial class ShotEditor
         var box = ShotGeometry.Bounds(element);
         foreach (var (handle, at) in CropHandles(box))
         {
-            // The 9 is measured in screen pixels after rotation, so the grab radius stays the same
+            // HandleSize is measured in screen pixels after rotation, so the grab radius stays the same
             // at any zoom and angle.
-            if ((Screen(at, box, element.Angle) - screen).Length <= 9)
+            if ((Screen(at, box, element.Angle) - screen).Length <= HandleSize)
             {
                 return handle;
             }
@@ -864,15 +864,15 @@ public sealed partial class ShotEditor
             return;
         }
 
-        if (Session is { } back)
+        if (Session is { } session)
         {
-            if (!back.Selection.IsEmpty)
+            if (!session.Selection.IsEmpty)
             {
                 // An empty restored selection does not clear the auto-selection.
-                _autoSelection = back.Selection;
+                _autoSelection = session.Selection;
             }
 
-            LoadArea(back.Area);
+            LoadArea(session.Area);
         }
     }
 

@@ -18,11 +18,11 @@ public sealed partial class ShotEditor
 
     private static List<ListItem> ListItems(string html)
     {
-        var body = html.IndexOf("<!--StartFragment-->", StringComparison.OrdinalIgnoreCase);
+        var start = html.IndexOf("<!--StartFragment-->", StringComparison.OrdinalIgnoreCase);
         var end = html.IndexOf("<!--EndFragment-->", StringComparison.OrdinalIgnoreCase);
         // Cut the HTML down to the part between the fragment markers, but only when both are
         // present and in that order. Otherwise the whole string is read.
-        if (body >= 0 && end > body) html = html[(body + "<!--StartFragment-->".Length)..end];
+        if (start >= 0 && end > start) html = html[(start + "<!--StartFragment-->".Length)..end];
         var items = new List<ListItem>();
         // With no list item tag at all there is nothing to collect, so an empty list comes back
         // before any tag scanning.
@@ -111,7 +111,7 @@ public sealed partial class ShotEditor
     /// <summary>The width a pasted text wraps at, or null when it needs none. A line longer than PasteLineChars text elements makes the text wrap at the width of its first PasteLineChars elements, or of its widest shorter line if that is wider. When the text runs past the room it takes the room, but no less than four font sizes. Only the first 500 lines are measured.</summary>
     public static double? PasteWrapWidth(string text, ShotStyle style, double fontSize, double? room)
     {
-        double width = 0, gridWidth = 0;
+        double width = 0, wrapWidth = 0;
         var wrapped = false;
         // Lines are split on CRLF only. Only the first 500 lines are measured, which keeps a huge
         // paste from measuring every line.
@@ -123,13 +123,13 @@ public sealed partial class ShotEditor
             if (info.LengthInTextElements > PasteLineChars)
             {
                 wrapped = true;
-                gridWidth = Math.Max(gridWidth, ShotPainter.Measure(info.SubstringByTextElements(0, PasteLineChars), style, fontSize).Width);
+                wrapWidth = Math.Max(wrapWidth, ShotPainter.Measure(info.SubstringByTextElements(0, PasteLineChars), style, fontSize).Width);
             }
             else if (line.Length > 0) width = Math.Max(width, ShotPainter.Measure(line, style, fontSize).Width);
         }
         // When any line wraps, a shorter line that measures wider than the wrap width still sets
         // the width.
-        var measured = wrapped ? Math.Max(width, gridWidth) : width;
+        var measured = wrapped ? Math.Max(width, wrapWidth) : width;
         // The width is capped by the room but never below four font sizes. With room 300 and font
         // 12 the result is 300. With room 30 it is 48.
         if (room is { } limit && measured > limit) return Math.Max(limit, fontSize * 4);
@@ -314,7 +314,7 @@ public sealed partial class ShotEditor
         int? hit = default;
         // The radius shrinks to each closer hit, so the nearest vertex within 9 pixels wins over
         // the first one found.
-        double radius = 9;
+        double radius = HandleSize;
         var points = ShotGeometry.WorldPoints(element, true);
         for (var index = 0; index < points.Length; index++)
         {
@@ -335,7 +335,7 @@ public sealed partial class ShotEditor
         {
             if (!ShowsMidpoint(points, segment)) continue;
             // A midpoint answers within 7 pixels, and only where its mark is shown.
-            if ((_canvas.ToScreen(midpoints[segment]) - screen).Length <= 7) return segment;
+            if ((_canvas.ToScreen(midpoints[segment]) - screen).Length <= MidpointSize) return segment;
         }
         return null;
     }
@@ -574,7 +574,7 @@ public sealed partial class ShotEditor
             {
                 // An endpoint hit carries the point's index. Its handle value is only a
                 // placeholder.
-                if ((_canvas.ToScreen(points[index]) - screen).Length <= 9) return new HandleHit(HandleKind.Endpoint, ShotHandle.TopLeft, index);
+                if ((_canvas.ToScreen(points[index]) - screen).Length <= HandleSize) return new HandleHit(HandleKind.Endpoint, ShotHandle.TopLeft, index);
             }
             // A two-point line or arrow gets no box handles beyond its end knobs.
             if (UsesEndpoints(single)) return null;
@@ -582,10 +582,10 @@ public sealed partial class ShotEditor
         var corners = box.Corners();
         var cornerHandles = new[] { ShotHandle.TopLeft, ShotHandle.TopRight, ShotHandle.BottomRight, ShotHandle.BottomLeft };
         // The rotate knob is tested before the corners, so it wins where the two overlap.
-        if ((RotatePoint(box, angle) - screen).Length <= 9) return new HandleHit(HandleKind.Rotate, ShotHandle.TopLeft, 0);
+        if ((RotatePoint(box, angle) - screen).Length <= HandleSize) return new HandleHit(HandleKind.Rotate, ShotHandle.TopLeft, 0);
         for (var i = 0; i < 4; i++)
         {
-            if ((Screen(corners[i], box, angle) - screen).Length <= 9) return new HandleHit(HandleKind.Corner, cornerHandles[i], 0);
+            if ((Screen(corners[i], box, angle) - screen).Length <= HandleSize) return new HandleHit(HandleKind.Corner, cornerHandles[i], 0);
         }
         // Edge handles exist only for a single element and answer within 4 pixels of a rotated
         // edge.
@@ -596,7 +596,7 @@ public sealed partial class ShotEditor
             {
                 var a = Screen(corners[i], box, angle);
                 var b = Screen(corners[(i + 1) % 4], box, angle);
-                if (Vec2.DistanceToSegment(new Vec2(screen.X, screen.Y), new Vec2(a.X, a.Y), new Vec2(b.X, b.Y)) <= 4)
+                if (Vec2.DistanceToSegment(new Vec2(screen.X, screen.Y), new Vec2(a.X, a.Y), new Vec2(b.X, b.Y)) <= EdgeGrab)
                 {
                     return new HandleHit(HandleKind.Edge, edgeHandles[i], 0);
                 }

@@ -18,20 +18,20 @@ public sealed partial class ShotEditor
         // pixels further out along the turned "up" direction.
         var top = Screen(new Vec2(box.Center.X, box.Y), box, angle);
         var up = new Vector(Math.Sin(angle), -Math.Cos(angle));
-        return top + up * 18;
+        return top + up * RotateGap;
     }
 
     private void BeginHandle(HandleHit handle, Vec2 at, Point screen)
     {
         // Bound labels are left out; they move with their container. An endpoint drag works on the
         // first remaining element only.
-        var shown = SelectedElements.Where(e => e.ContainerId is null).ToList();
-        if (shown.Count == 0) { return; }
+        var topLevel = SelectedElements.Where(e => e.ContainerId is null).ToList();
+        if (topLevel.Count == 0) { return; }
         Gesture gesture = handle.Kind switch
         {
-            HandleKind.Rotate => new RotateGesture { From = shown },
-            HandleKind.Endpoint => new EndpointGesture { From = shown[0], Index = handle.Point },
-            _ => new ResizeGesture { From = shown, Handle = handle.Handle },
+            HandleKind.Rotate => new RotateGesture { From = topLevel },
+            HandleKind.Endpoint => new EndpointGesture { From = topLevel[0], Index = handle.Point },
+            _ => new ResizeGesture { From = topLevel, Handle = handle.Handle },
         };
         Begin(gesture, at, screen);
     }
@@ -103,7 +103,7 @@ public sealed partial class ShotEditor
     private Cursor SelectCursor(Vec2 at, Point screen)
     {
         // Inside an open point editor the corners are the grab handles, not the box's resize corners.
-        if (_pointEditId is not null && PointEditCursor(screen) is { } handle) { return handle; }
+        if (_pointEditId is not null && PointEditCursor(screen) is { } cursor) { return cursor; }
 
         // The resize and endpoint handles take hold before the shape under them, so the pointer has to
         // show them the same way or it lies about what a click will grab.
@@ -141,12 +141,12 @@ public sealed partial class ShotEditor
         if (_typing is null)
         {
             // One selection frame per object, because each turns on its own.
-            var backing = SelectedElements.Where(e => e.ContainerId is null).ToList();
+            var topLevel = SelectedElements.Where(e => e.ContainerId is null).ToList();
             // A single selection already gets the accent frame below, so thin per-object frames
             // appear only for two or more.
-            if (backing.Count > 1)
+            if (topLevel.Count > 1)
             {
-                foreach (var item in backing) { Outline(dc, ShotGeometry.Bounds(item), item.Angle, ThinPen); }
+                foreach (var item in topLevel) { Outline(dc, ShotGeometry.Bounds(item), item.Angle, ThinPen); }
             }
 
             if (PointEditElement is { } editing) { PaintPointEdit(dc, editing); }
@@ -222,8 +222,8 @@ public sealed partial class ShotEditor
     /// <summary>A grab point, shared by the resize corners, stretch sides and the two ends of a line.</summary>
     private static void Knob(DrawingContext dc, Point at, bool round)
     {
-        if (round) { dc.DrawEllipse(Brushes.White, HandlePen, at, 4.5, 4.5); return; }
-        dc.DrawRectangle(Brushes.White, HandlePen, new Rect(at.X - 4.5, at.Y - 4.5, 9, 9));
+        if (round) { dc.DrawEllipse(Brushes.White, HandlePen, at, HandleSize / 2, HandleSize / 2); return; }
+        dc.DrawRectangle(Brushes.White, HandlePen, new Rect(at.X - HandleSize / 2, at.Y - HandleSize / 2, HandleSize, HandleSize));
     }
 
     /// <summary>The part of the picture that will be kept while it is being cropped down.</summary>
@@ -289,11 +289,11 @@ public sealed partial class ShotEditor
     {
         // Before the canvas has been laid out it has no size, so the visible area is left out of
         // the targets.
-        Box? callout = _canvas.ActualWidth > 0 && _canvas.ActualHeight > 0
+        Box? view = _canvas.ActualWidth > 0 && _canvas.ActualHeight > 0
             ? Box.FromPoints(_canvas.ToScene(new Point()), _canvas.ToScene(new Point(_canvas.ActualWidth, _canvas.ActualHeight)))
             : null;
         // Labels bound to the moving objects travel with them and must not attract them.
-        return ShotSnap.Targets(Session!.Scene, WithBoundText(exclude), view: callout, extra: extra);
+        return ShotSnap.Targets(Session!.Scene, WithBoundText(exclude), view: view, extra: extra);
     }
 
     /// <summary>Moves a point onto the nearest target within reach and remembers what to show for it.</summary>
@@ -341,7 +341,7 @@ public sealed partial class ShotEditor
         {
             Style = new Style(typeof(TextBox)),
             Text = ShotGeometry.StepNumber(session.Scene, step.Id).ToString(CultureInfo.InvariantCulture),
-            MaxLength = 9999.ToString(CultureInfo.InvariantCulture).Length,
+            MaxLength = ShotElement.MaxStepNumber.ToString(CultureInfo.InvariantCulture).Length,
             TextAlignment = TextAlignment.Center,
             VerticalContentAlignment = VerticalAlignment.Center,
             FontWeight = FontWeights.SemiBold,
@@ -430,7 +430,7 @@ public sealed partial class ShotEditor
             // leaves the badge unchanged rather than resetting it.
             if (!int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out var number)) { return; }
             // Keeps the start inside the range the box allows, 0 to 9999.
-            number = Math.Clamp(number, 0, 9999);
+            number = Math.Clamp(number, 0, ShotElement.MaxStepNumber);
             // A typed number equal to the automatic one is stored as null, so the badge keeps
             // following the badge before it instead of being pinned.
             start = number != ShotGeometry.AutoStepNumber(session.Scene, id) ? number : null;

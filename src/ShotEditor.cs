@@ -24,11 +24,11 @@ public sealed partial class ShotEditor {
     /// <summary>영역을 고를 때 골라 두었던 도형 이름들.</summary>
     HashSet<string>? _areaLayers;
 
-    (Box area, Vec2[][]? rings, bool inverted, HashSet<string> moved)? _lifted;
+    (Box area, Vec2[][]? rings, bool inverted, HashSet<string> layers)? _lifted;
     bool _endingGesture;
     int _working;
 
-    (BitmapSource picture, Box wearing)? _liftDraft;
+    (BitmapSource picture, Box box)? _liftDraft;
     Vec2 _liftOffset;
 
     const double AreaTolerance = .01;
