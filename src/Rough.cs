@@ -119,7 +119,7 @@ public static class Rough
       if (magnitude * magnitude * 100 > length * length)
          magnitude = length / 10;
 
-      double dxh = 1;
+      double bowing = 1;
 
       for (int pass = 0; pass < passes; pass++)
       {
@@ -127,8 +127,8 @@ public static class Rough
          double jitter = (pass == 0 ? magnitude : magnitude * 0.5) * taper;
          double curve = 0.2 + random.Next() * 0.2;
          // Bows the curve sideways by a share of the segment's perpendicular, plus noise.
-         double sx = dxh * style.Roughness * (to.Y - from.Y) / 200 + random.Spread(jitter);
-         double sy = dxh * style.Roughness * (from.X - to.X) / 200 + random.Spread(jitter);
+         double sx = bowing * style.Roughness * (to.Y - from.Y) / 200 + random.Spread(jitter);
+         double sy = bowing * style.Roughness * (from.X - to.X) / 200 + random.Spread(jitter);
          var start = new Vec2(from.X + random.Spread(jitter), from.Y + random.Spread(jitter));
          var end = new Vec2(to.X + random.Spread(jitter), to.Y + random.Spread(jitter));
          var control1 = new Vec2(sx + from.X + (to.X - from.X) * curve + random.Spread(jitter), sy + from.Y + (to.Y - from.Y) * curve + random.Spread(jitter));

@@ -100,7 +100,7 @@ public static class ShotGeometry
         // The follower's per-step gain. One step of length h with lag L moves it 1 - e^(-h/L) of
         // the way to the target, so the lag reads in distance as well as in the listed
         // milliseconds. Example: h = 0.5 and L = 39.2 give a gain of about 0.0127.
-        var a = 1 - Math.Exp(-h / lag);
+        var gain = 1 - Math.Exp(-h / lag);
 
         // A point is emitted only after the follower has moved at least one unit, and at least two
         // steps' worth on coarse strokes. This keeps dense input from doubling the output.
@@ -122,7 +122,7 @@ public static class ShotGeometry
             {
                 mark += remaining;
                 remaining = h;
-                position += (from + delta * (mark / delta.Length) - position) * a;
+                position += (from + delta * (mark / delta.Length) - position) * gain;
                 if ((position - last).Length >= emit)
                 {
                     result.Add(position);
@@ -620,11 +620,11 @@ public static class ShotGeometry
                 moveRight ? (flipX ? resting.Right : resting.X) : resting.Center.X,
             moveTop ? (flipY ? resting.Y : resting.Bottom) :
                 moveBottom ? (flipY ? resting.Bottom : resting.Y) : resting.Center.Y);
-        var rotated = pivot.Rotate(center, angle);
-        var resting2 = anchor.Rotate(resting.Center, angle);
+        var rotatedPivot = pivot.Rotate(center, angle);
+        var rotatedAnchor = anchor.Rotate(resting.Center, angle);
         // Shifts the resting box so the fixed pivot stays at its world position under rotation.
         // Otherwise, resizing a rotated box would drift.
-        var delta = rotated - resting2;
+        var delta = rotatedPivot - rotatedAnchor;
         return (resting with { X = resting.X + delta.X, Y = resting.Y + delta.Y }, flipX, flipY);
     }
 

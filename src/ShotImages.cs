@@ -107,8 +107,8 @@ public static class ShotImages
     // alpha is fully opaque or fully clear; anything else gives null.
     static BitmapSource Flat(BitmapSource picture)
     {
-        var tight = picture.Format == System.Windows.Media.PixelFormats.Bgra32;
-        if (!tight && picture.Format != System.Windows.Media.PixelFormats.Pbgra32)
+        var straight = picture.Format == System.Windows.Media.PixelFormats.Bgra32;
+        if (!straight && picture.Format != System.Windows.Media.PixelFormats.Pbgra32)
             return null;
         var width = picture.PixelWidth;
         var height = picture.PixelHeight;
@@ -117,7 +117,7 @@ public static class ShotImages
         var pixels = new uint[width * height];
         picture.CopyPixels(pixels, width * 4, 0);
         // The alpha check applies only to Pbgra32; Bgra32 is copied whatever its alpha.
-        if (!tight)
+        if (!straight)
             foreach (var p in pixels)
             {
                 var a = p >> 24;

@@ -273,17 +273,17 @@ public static class ShotPainter
 		var points = ShotGeometry.WorldPoints(e);
 		if (points.Length < 2) return;
 		var pen = StrokePen(e.Style);
-		var closed = e.Kind == ShotKind.Arrow
+		var curved = e.Kind == ShotKind.Arrow
 			? e.Style.ArrowType == ShotArrowType.Round
 			: e.Style.Edges == ShotEdges.Round;
 		var ring = ShotGeometry.IsClosed(e);
 		// Smoothing needs at least 3 points; two points always draw straight.
-		var geometry = closed && points.Length > 2 ? Smooth(points, ring) : Polyline(points, ring);
+		var geometry = curved && points.Length > 2 ? Smooth(points, ring) : Polyline(points, ring);
 		if (ring && e.Style.Filled)
 			if (e.Style.FillStyle == ShotFillStyle.Solid) dc.DrawGeometry(Solid(e.Style.Fill), null, geometry);
 			else Rough.Hatch(dc, geometry, e.Style, e.Seed);
 
-		if (e.Style.Roughness > 0) Rough.StrokePath(dc, e, points, closed);
+		if (e.Style.Roughness > 0) Rough.StrokePath(dc, e, points, curved);
 		else if (ring) DrawOutline(dc, e.Style, geometry);
 		else dc.DrawGeometry(null, pen, geometry);
 		if (!ShotGeometry.HasHeads(e)) return;
@@ -428,7 +428,7 @@ public static class ShotPainter
 	/// caps the whole stack at its own alpha.
 	private static void DrawSoftStroke(DrawingContext dc, ShotStyle style, Geometry? path, Point? dot)
 	{
-		const double sigmas = 1.5;
+		const double sigmas = ShotGeometry.SoftReach;
 		var width = Math.Max(0.1, style.StrokeWidth);
 		// The band count grows with the width, about one band per 2 pixels of half reach, but
 		// stays between 16 and 64. A width of 10 gives ceil(5) = 5, so it is raised to 16.
@@ -455,16 +455,16 @@ public static class ShotPainter
 			// Rows adding almost nothing are skipped; they would round to an alpha near zero
 			// anyway.
 			if (drawn <= 0.002) continue;
-			var pixel = new SolidColorBrush(Color.FromArgb((byte)Math.Round(255 * Math.Min(1, drawn)), opaque.R, opaque.G, opaque.B));
-			pixel.Freeze();
+			var brush = new SolidColorBrush(Color.FromArgb((byte)Math.Round(255 * Math.Min(1, drawn)), opaque.R, opaque.G, opaque.B));
+			brush.Freeze();
 			var diameter = width * reach;
 			if (dot is not null)
 			{
-				dc.DrawEllipse(pixel, null, dot.Value, diameter / 2, diameter / 2);
+				dc.DrawEllipse(brush, null, dot.Value, diameter / 2, diameter / 2);
 				continue;
 			}
 
-			var band = new Pen(pixel, diameter) { LineJoin = PenLineJoin.Round, StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
+			var band = new Pen(brush, diameter) { LineJoin = PenLineJoin.Round, StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
 			band.Freeze();
 			dc.DrawGeometry(null, band, path);
 		}
@@ -476,15 +476,15 @@ public static class ShotPainter
 	/// half a unit apart.
 	public static double SoftLine(double r)
 	{
-		var g = 1.0;
+		var missed = 1.0;
 		for (var k = -8; k <= 8; k++)
 		{
 			var d = r * r + k * 0.5 * (k * 0.5);
 			// The constant 0.4418 sets the Gaussian width. The 17 samples span ±4 units.
-			g *= 1 - Math.Exp(-d / 0.4418);
+			missed *= 1 - Math.Exp(-d / 0.4418);
 		}
 
-		return 1 - g;
+		return 1 - missed;
 	}
 
 	/// A variable-width stroke: the left and right edges offset each point by its pressure-scaled,
@@ -670,8 +670,8 @@ public static class ShotPainter
 		}
 
 		var waiting = false;
-		var image = context.Preview is { } preview && preview.Item1 == file.Id
-			? preview.Item2
+		var image = context.Preview is { } preview && preview.Id == file.Id
+			? preview.Image
 			: level is not null || context.Decoded is null
 				? FullImage(file, level ?? ShotImages.LevelFor(e, file, context.Zoom), out waiting)
 				: ScreenImage(e, file, context, context.Decoded, out waiting);
@@ -685,9 +685,9 @@ public static class ShotPainter
 		var crop = ShotGeometry.ImageCrop(e, file);
 		// The scale is box units per source pixel on each axis. The full image is offset by the
 		// crop origin, so only the cropped part lands on the box.
-		var scale = box.Width / Math.Max(1e-9, crop.Width);
+		var scaleX = box.Width / Math.Max(1e-9, crop.Width);
 		var scaleY = box.Height / Math.Max(1e-9, crop.Height);
-		var rect = new Rect(box.X - crop.X * scale, box.Y - crop.Y * scaleY, file.Width * scale, file.Height * scaleY);
+		var rect = new Rect(box.X - crop.X * scaleX, box.Y - crop.Y * scaleY, file.Width * scaleX, file.Height * scaleY);
 		if (e.Crop is null) dc.DrawImage(image, rect);
 		else
 		{
@@ -710,9 +710,9 @@ public static class ShotPainter
 	{
 		var level = ShotImages.LevelFor(e, file, context.Zoom);
 		BitmapSource? image;
-		if (context.Fresh is { } fresh && fresh.Item1 == file.Id && fresh.Item2 == level)
+		if (context.Fresh is { } fresh && fresh.Id == file.Id && fresh.Level == level)
 		{
-			image = fresh.Item3;
+			image = fresh.Image;
 			waiting = false;
 		}
 		else
@@ -720,7 +720,7 @@ public static class ShotPainter
 
 		// While the level is still decoding, the picture last shown for this element is drawn
 		// instead, avoiding a flash of the placeholder.
-		if (image is null && waiting && context.Held.TryGetValue(e.Id, out var held) && held.Item1 == file.Id) return held.Item2;
+		if (image is null && waiting && context.Held.TryGetValue(e.Id, out var held) && held.Id == file.Id) return held.Image;
 		if (image is not null) context.Held[e.Id] = (file.Id, image);
 		return image;
 	}
@@ -732,7 +732,7 @@ public static class ShotPainter
 		var file = scene.FileOf(e);
 		if (file is null) return;
 		var level = ShotImages.LevelFor(e, file, zoom);
-		var image = ready is null ? ShotImages.Get(file, level) : ShotImages.Near(file, level, ready).Item1;
+		var image = ready is null ? ShotImages.Get(file, level) : ShotImages.Near(file, level, ready).Image;
 		if (image is null) return;
 		var box = ShotGeometry.Bounds(e);
 		var rect = ImageRect(e, file, box);
@@ -758,9 +758,9 @@ public static class ShotPainter
 	public static Rect ImageRect(ShotElement e, ShotImageFile file, Box box)
 	{
 		var crop = ShotGeometry.ImageCrop(e, file);
-		var scale = box.Width / Math.Max(1e-9, crop.Width);
+		var scaleX = box.Width / Math.Max(1e-9, crop.Width);
 		var scaleY = box.Height / Math.Max(1e-9, crop.Height);
-		return new Rect(box.X - crop.X * scale, box.Y - crop.Y * scaleY, file.Width * scale, file.Height * scaleY);
+		return new Rect(box.X - crop.X * scaleX, box.Y - crop.Y * scaleY, file.Width * scaleX, file.Height * scaleY);
 	}
 
 	/// An image element's own picture at source resolution: an unrotated, unscaled crop is cut
@@ -774,18 +774,18 @@ public static class ShotPainter
 			// The source scale is the number of source pixels per element unit, taken from the
 			// denser axis so neither axis loses resolution.
 			var sourceScale = Math.Max(crop.Width / Math.Max(1e-9, e.Width), crop.Height / Math.Max(1e-9, e.Height));
-			var spread = e.Width * sourceScale;
-			var tall = e.Height * sourceScale;
+			var drawnWidth = e.Width * sourceScale;
+			var drawnHeight = e.Height * sourceScale;
 			var cosine = Math.Abs(Math.Cos(e.Angle));
 			var sine = Math.Abs(Math.Sin(e.Angle));
-			var width = spread * cosine + tall * sine;
-			var height = spread * sine + tall * cosine;
+			var width = drawnWidth * cosine + drawnHeight * sine;
+			var height = drawnWidth * sine + drawnHeight * cosine;
 			// 32768 is the largest edge allowed, and 268,435,456 is 16384 squared, the pixel cap.
 			// The fit takes the stricter of the two and never enlarges.
 			var fit = Math.Min(1, Math.Min(32768 / Math.Max(width, height), Math.Sqrt(268_435_456 / Math.Max(1, width * height))));
 			// Only an unrotated, unflipped element drawn at exactly its crop's pixel size can be
 			// cut without resampling.
-			if (Math.Abs(Math.Sin(e.Angle)) < 1e-9 && Math.Cos(e.Angle) > 0 && fit >= 1 && Math.Abs(spread - crop.Width) < 0.5 && Math.Abs(tall - crop.Height) < 0.5)
+			if (Math.Abs(Math.Sin(e.Angle)) < 1e-9 && Math.Cos(e.Angle) > 0 && fit >= 1 && Math.Abs(drawnWidth - crop.Width) < 0.5 && Math.Abs(drawnHeight - crop.Height) < 0.5)
 			{
 				var x = Math.Clamp((int)Math.Round(crop.X), 0, source.PixelWidth - 1);
 				var y = Math.Clamp((int)Math.Round(crop.Y), 0, source.PixelHeight - 1);
@@ -799,12 +799,12 @@ public static class ShotPainter
 				return cropped;
 			}
 
-			spread *= fit;
-			tall *= fit;
+			drawnWidth *= fit;
+			drawnHeight *= fit;
 			var pixelWidth = Math.Max(1, (int)Math.Ceiling(width * fit - 1e-6));
 			var pixelHeight = Math.Max(1, (int)Math.Ceiling(height * fit - 1e-6));
-			var imageScale = spread / Math.Max(1e-9, crop.Width);
-			var imageScaleY = tall / Math.Max(1e-9, crop.Height);
+			var imageScaleX = drawnWidth / Math.Max(1e-9, crop.Width);
+			var imageScaleY = drawnHeight / Math.Max(1e-9, crop.Height);
 			var visual = new DrawingVisual();
 			RenderOptions.SetBitmapScalingMode(visual, BitmapScalingMode.HighQuality);
 			using (var dc = visual.RenderOpen())
@@ -813,8 +813,8 @@ public static class ShotPainter
 				// picture fills its oriented bounds.
 				dc.PushTransform(new TranslateTransform(pixelWidth / 2.0, pixelHeight / 2.0));
 				dc.PushTransform(new RotateTransform(e.Angle * 180 / Math.PI));
-				dc.PushClip(new RectangleGeometry(new Rect(-spread / 2, -tall / 2, spread, tall)));
-				dc.DrawImage(source, new Rect(-spread / 2 - crop.X * imageScale, -tall / 2 - crop.Y * imageScaleY, file.Width * imageScale, file.Height * imageScaleY));
+				dc.PushClip(new RectangleGeometry(new Rect(-drawnWidth / 2, -drawnHeight / 2, drawnWidth, drawnHeight)));
+				dc.DrawImage(source, new Rect(-drawnWidth / 2 - crop.X * imageScaleX, -drawnHeight / 2 - crop.Y * imageScaleY, file.Width * imageScaleX, file.Height * imageScaleY));
 				dc.Pop();
 				dc.Pop();
 				dc.Pop();
@@ -879,17 +879,17 @@ public static class ShotPainter
 		area = area with { Height = Math.Min(baseImage.PixelHeight, Math.Ceiling(box.Bottom)) - area.Y };
 		if (area.Width < 1 || area.Height < 1) return;
 
-		if (!context.Effects.TryGetValue(e.Id, out var checkpoint)
-			|| checkpoint.Effect != e.Style.Effect || checkpoint.Strength != e.Style.EffectStrength || checkpoint.Area != area)
+		if (!context.Effects.TryGetValue(e.Id, out var cached)
+			|| cached.Effect != e.Style.Effect || cached.Strength != e.Style.EffectStrength || cached.Area != area)
 		{
 			// The cache stores the effect, strength and area it was built for. Changing any of
 			// them rebuilds it, and the stamp is 0 because the base picture never changes here.
-			checkpoint = (e.Style.Effect, e.Style.EffectStrength, area, 0, EffectImage(baseImage, new Int32Rect((int)area.X, (int)area.Y, (int)area.Width, (int)area.Height), e.Style.Effect, e.Style.EffectStrength));
-			context.Effects[e.Id] = checkpoint;
+			cached = (e.Style.Effect, e.Style.EffectStrength, area, 0, EffectImage(baseImage, new Int32Rect((int)area.X, (int)area.Y, (int)area.Width, (int)area.Height), e.Style.Effect, e.Style.EffectStrength));
+			context.Effects[e.Id] = cached;
 		}
 
 		dc.PushClip(Frozen(new RectangleGeometry(R(box))));
-		dc.DrawImage(checkpoint.Source!, R(area));
+		dc.DrawImage(cached.Source!, R(area));
 		dc.Pop();
 	}
 
@@ -924,8 +924,8 @@ public static class ShotPainter
 			stamp = stamp * 31 + HashCode.Combine(other.Id, other.FileId, other.X, other.Y, other.Width, other.Height, other.Angle, HashCode.Combine(other.Crop, other.Style.Opacity, other.Version));
 		}
 
-		if (!context.Effects.TryGetValue(e.Id, out var checkpoint)
-			|| checkpoint.Effect != e.Style.Effect || checkpoint.Strength != e.Style.EffectStrength || checkpoint.Area != area || checkpoint.Stamp != stamp)
+		if (!context.Effects.TryGetValue(e.Id, out var cached)
+			|| cached.Effect != e.Style.Effect || cached.Strength != e.Style.EffectStrength || cached.Area != area || cached.Stamp != stamp)
 		{
 			var width = (int)area.Width;
 			var height = (int)area.Height;
@@ -950,12 +950,12 @@ public static class ShotPainter
 				}
 			});
 			composite.Freeze();
-			checkpoint = (e.Style.Effect, e.Style.EffectStrength, area, stamp, EffectImage(composite, new Int32Rect(0, 0, width, height), e.Style.Effect, e.Style.EffectStrength));
-			context.Effects[e.Id] = checkpoint;
+			cached = (e.Style.Effect, e.Style.EffectStrength, area, stamp, EffectImage(composite, new Int32Rect(0, 0, width, height), e.Style.Effect, e.Style.EffectStrength));
+			context.Effects[e.Id] = cached;
 		}
 
 		dc.PushClip(Frozen(new RectangleGeometry(R(box))));
-		dc.DrawImage(checkpoint.Source!, R(area));
+		dc.DrawImage(cached.Source!, R(area));
 		dc.Pop();
 	}
 
@@ -970,10 +970,10 @@ public static class ShotPainter
 		// The cell is at least 2 pixels. A strength of 10 over 95 pixels reduces to ceil(9.5) = 10
 		// samples.
 		var cell = Math.Max(2, strength);
-		var small = Math.Max(1, (int)Math.Ceiling(width / cell));
-		var tiny = Math.Max(1, (int)Math.Ceiling(height / cell));
-		BitmapSource reduced = small != width || tiny != height
-			? new TransformedBitmap(raw, new ScaleTransform((double)small / width, (double)tiny / height))
+		var samplesX = Math.Max(1, (int)Math.Ceiling(width / cell));
+		var samplesY = Math.Max(1, (int)Math.Ceiling(height / cell));
+		BitmapSource reduced = samplesX != width || samplesY != height
+			? new TransformedBitmap(raw, new ScaleTransform((double)samplesX / width, (double)samplesY / height))
 			: raw;
 		var sw = reduced.PixelWidth;
 		var sh = reduced.PixelHeight;
