@@ -127,24 +127,24 @@ public static class AxbIcon
         triangle.Freeze();
         dc.DrawGeometry(new SolidColorBrush(Fold), new Pen(new SolidColorBrush(Rim), stroke * 0.8) { LineJoin = PenLineJoin.Round }, triangle);
 
-        var serif = new Typeface(new System.Windows.Media.FontFamily("Segoe UI"), System.Windows.FontStyles.Normal, System.Windows.FontWeights.SemiBold, System.Windows.FontStretches.Normal);
-        var serifBold = new Typeface(new System.Windows.Media.FontFamily("Segoe UI"), System.Windows.FontStyles.Normal, System.Windows.FontWeights.Bold, System.Windows.FontStretches.Normal);
+        var semiBoldFace = new Typeface(new System.Windows.Media.FontFamily("Segoe UI"), System.Windows.FontStyles.Normal, System.Windows.FontWeights.SemiBold, System.Windows.FontStretches.Normal);
+        var boldFace = new Typeface(new System.Windows.Media.FontFamily("Segoe UI"), System.Windows.FontStyles.Normal, System.Windows.FontWeights.Bold, System.Windows.FontStretches.Normal);
         if (size >= 96)
         {
             // The title is centred left of the page middle so it clears the folded corner.
-            var barCenter = (left + right - cut * 0.35) / 2;
-            Text(dc, "EVRARO", serif, 60 * u, Title, barCenter, 26 * u);
-            Text(dc, "CANVAS", serif, 36 * u, Title, (left + right) / 2, 94 * u);
+            var titleCenter = (left + right - cut * 0.35) / 2;
+            Text(dc, "EVRARO", semiBoldFace, 60 * u, Title, titleCenter, 26 * u);
+            Text(dc, "CANVAS", semiBoldFace, 36 * u, Title, (left + right) / 2, 94 * u);
         }
         // Below 96 px there is no title, so the band starts higher and fills more of the page.
-        var noRoof = size >= 96 ? 150 * u : 120 * u;      // ≥96px는 EVRARO·CANVAS 자리, 그 아래는 빈 칸에
-        var noBottom = bottom - 26 * u;
-        var noLeft = left + 24 * u;
-        var noRight = right - 24 * u;
-        dc.DrawRoundedRectangle(new SolidColorBrush(Rim), null, new Rect(noLeft, noRoof, noRight - noLeft, noBottom - noRoof), 10 * u, 10 * u);
+        var bandTop = size >= 96 ? 150 * u : 120 * u;      // ≥96px는 EVRARO·CANVAS 자리, 그 아래는 빈 칸에
+        var bandBottom = bottom - 26 * u;
+        var bandLeft = left + 24 * u;
+        var bandRight = right - 24 * u;
+        dc.DrawRoundedRectangle(new SolidColorBrush(Rim), null, new Rect(bandLeft, bandTop, bandRight - bandLeft, bandBottom - bandTop), 10 * u, 10 * u);
         // The text size and top offset come from the band height; with the 96 px-and-up band of 72
         // units, the text is 59 units tall and starts about 40 units above the band centre.
-        Text(dc, "AXB", serifBold, (noBottom - noRoof) * 0.82, System.Windows.Media.Colors.White, (noLeft + noRight) / 2, (noRoof + noBottom) / 2 - (noBottom - noRoof) * 0.56);
+        Text(dc, "AXB", boldFace, (bandBottom - bandTop) * 0.82, System.Windows.Media.Colors.White, (bandLeft + bandRight) / 2, (bandTop + bandBottom) / 2 - (bandBottom - bandTop) * 0.56);
     }
 
     static void Text(DrawingContext dc, string text, Typeface face, double em, WColor color, double centerX, double top)

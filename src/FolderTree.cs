@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
 
@@ -225,13 +224,13 @@ public static class FolderRows
         while (true)
         {
             // The node's child folders, in the set order.
-            var rows = Order(node.Children.Select(c => new Entry(c, null)), node, state, view, null);
+            var ordered = Order(node.Children.Select(c => new Entry(c, null)), node, state, view, null);
             // The last qualifying child in the order, not the first; an empty folder is passed
             // over.
-            var onlyChild = rows.Select(e => e.Folder).LastOrDefault(c => c.Children.Count > 0 || files(c).Count > 0);
-            if (onlyChild is null) return chain;
-            chain.Add(onlyChild);
-            node = onlyChild;
+            var next = ordered.Select(e => e.Folder).LastOrDefault(c => c.Children.Count > 0 || files(c).Count > 0);
+            if (next is null) return chain;
+            chain.Add(next);
+            node = next;
         }
     }
 
@@ -244,15 +243,7 @@ public static class FolderRows
     {
         var folders = Order(node.Children.Select(c => new Entry(c, null)), node, state, view, null);
         var images = Order(files(node).Select(f => new Entry(null, f)), node, state, view, fileOrder);
-        // One list sized for both, filled by two block copies.
-        var entries = new List<Entry>(folders.Count + images.Count);
-        // SetCount makes the list's length equal its capacity so AsSpan covers every slot; the two
-        // copies below then fill it, folders first, images after.
-        CollectionsMarshal.SetCount(entries, folders.Count + images.Count);
-        var span = CollectionsMarshal.AsSpan(entries);
-        var next = 0;
-        var folderSpan = CollectionsMarshal.AsSpan(folders); folderSpan.CopyTo(span.Slice(next, folderSpan.Length)); next += folderSpan.Length;
-        var imageSpan = CollectionsMarshal.AsSpan(images); imageSpan.CopyTo(span.Slice(next, imageSpan.Length)); next += imageSpan.Length;
+        List<Entry> entries = [.. folders, .. images];
         foreach (var entry in entries)
         {
             if (entry.Folder is { } folder)
@@ -352,8 +343,8 @@ public static class FolderRows
         int Rank(FileInfo f) => positions.TryGetValue(f.Name, out var at) ? at : int.MaxValue;
         return (a, b) =>
         {
-            var byMark = Rank(a).CompareTo(Rank(b));
-            return byMark != 0 ? byMark : NaturalComparer.Instance.Compare(a.Name, b.Name);
+            var byRank = Rank(a).CompareTo(Rank(b));
+            return byRank != 0 ? byRank : NaturalComparer.Instance.Compare(a.Name, b.Name);
         };
     }
 
@@ -423,26 +414,26 @@ public sealed class NaturalComparer : IComparer<string>
             if (char.IsAsciiDigit(a[i]) && char.IsAsciiDigit(b[j]))
             {
                 // Compare the runs of digits as numbers, not as text.
-                var s = i;
-                var shortE = j;
-                while (s < a.Length && a[s] == '0') s++;
-                while (shortE < b.Length && b[shortE] == '0') shortE++;
-                var e = s;
-                var f = shortE;
-                while (e < a.Length && char.IsAsciiDigit(a[e])) e++;
-                while (f < b.Length && char.IsAsciiDigit(b[f])) f++;
+                var aStart = i;
+                var bStart = j;
+                while (aStart < a.Length && a[aStart] == '0') aStart++;
+                while (bStart < b.Length && b[bStart] == '0') bStart++;
+                var aEnd = aStart;
+                var bEnd = bStart;
+                while (aEnd < a.Length && char.IsAsciiDigit(a[aEnd])) aEnd++;
+                while (bEnd < b.Length && char.IsAsciiDigit(b[bEnd])) bEnd++;
                 // A longer run of significant digits is the larger number: "page10" has two digits
                 // after zeros, "page2" one, so page2 comes first with no parse and no overflow on
                 // long runs.
-                var byLength = (e - s).CompareTo(f - shortE);
+                var byLength = (aEnd - aStart).CompareTo(bEnd - bStart);
                 if (byLength != 0) return byLength;
                 // Only the digits after leading zeros are compared, so "007" and "7" tie here and
                 // fall through to the rest of the name; the final ordinal tie-break still keeps
                 // them apart.
-                var byDigits = string.CompareOrdinal(a, s, b, shortE, e - s);
+                var byDigits = string.CompareOrdinal(a, aStart, b, bStart, aEnd - aStart);
                 if (byDigits != 0) return byDigits;
-                i = e;
-                j = f;
+                i = aEnd;
+                j = bEnd;
                 continue;
             }
 

@@ -141,7 +141,7 @@ public static class LibraryFiles
 					var stem = Path.GetFileNameWithoutExtension(source);
 					var ext = Path.GetExtension(source);
 					var dest = Path.Combine(folder, stem + ext);
-					for (var n2 = 2; File.Exists(dest) || Directory.Exists(dest); ++n2) dest = Path.Combine(folder, stem + " (" + n2 + ")" + ext);
+					for (var n = 2; File.Exists(dest) || Directory.Exists(dest); ++n) dest = Path.Combine(folder, stem + " (" + n + ")" + ext);
 					File.Copy(source, dest, false);
 					done.Add(new Outcome(source, dest, null));
 				} else throw new IOException("없는 파일입니다");
@@ -153,8 +153,8 @@ public static class LibraryFiles
 	}
 
 	// 한 항목의 실패를 기록에 남기고, 사용자에게 보일 설명을 돌려준다.
-	static string Failure(string @from, Exception ex) {
-		CrashGuard.Note("library-files", Path.GetFileName(Path.TrimEndingDirectorySeparator(@from)) + " · " + ex.GetType().Name + " · " + ex.Message);
+	static string Failure(string from, Exception ex) {
+		CrashGuard.Note("library-files", Path.GetFileName(Path.TrimEndingDirectorySeparator(from)) + " · " + ex.GetType().Name + " · " + ex.Message);
 		return FileErrors.Describe(ex);
 	}
 
@@ -220,9 +220,9 @@ public static class LibraryFiles
 		}
 		// Originals are deleted only after every copy succeeded, so a failure never leaves an item
 		// missing from both sides; undeletable originals are counted and logged, not thrown.
-		var notes = copied.Count(file => !TryDelete(file));
+		var undeleted = copied.Count(file => !TryDelete(file));
 		RemoveEmptyFolders(from);
-		if (notes > 0) CrashGuard.Note("library-move-across", from + " → " + to + " · 다 옮겼지만 원본 " + notes + "개를 지우지 못해 남김");
+		if (undeleted > 0) CrashGuard.Note("library-move-across", from + " → " + to + " · 다 옮겼지만 원본 " + undeleted + "개를 지우지 못해 남김");
 	}
 
 	// 폴더 트리를 복사하며 복사한 원본과 만든 파일을 적어 둔다.

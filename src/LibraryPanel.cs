@@ -46,7 +46,7 @@ public sealed class LibraryPanel : DockPanel
         _state.Load();
         _state.EnsureMarker();
         _thumbs = new ThumbCache(root);
-        _thumbs.Load();
+        _thumbs.DeleteFolder();
         _list.ContextMenu = new ContextMenu();
         _list.ContextMenuOpening += (_, _) => FillMenu(_list.ContextMenu);
         _list.KeyDown += OnKeyDown;

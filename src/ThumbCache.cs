@@ -47,12 +47,12 @@ public sealed class ThumbCache
         => ThumbStore.Find(key, stage);
 
     /// <summary>Deletes the thumbnail folder in the background, ignoring failures.</summary>
-    public void Load()
+    public void DeleteFolder()
     {
         // The path is captured before the task starts, so the background delete removes the folder
         // that existed at call time.
         var old = Folder;
-        // The caller does not wait. The folder may still exist, or be part-way deleted, when Load
+        // The caller does not wait. The folder may still exist, or be part-way deleted, when DeleteFolder
         // returns.
         Task.Run(() =>
         {
