@@ -114,15 +114,15 @@ public sealed class ShotSession
         // The selection is pruned against the new scene so it never names an element the edit
         // removed.
         var ids = Prune(select is null ? Selection : [.. select], changed);
-        var geometry = !ReferenceEquals(changed, before.Scene);
+        var sceneChanged = !ReferenceEquals(changed, before.Scene);
 
         // An edit that changes neither the scene nor the selection is not an edit at all.
-        if (!geometry && ids.SetEquals(before.Selection))
+        if (!sceneChanged && ids.SetEquals(before.Selection))
         {
             return;
         }
 
-        if (geometry)
+        if (sceneChanged)
         {
             switch (capture)
             {
@@ -287,7 +287,7 @@ public sealed class ShotSession
         Saved?.Invoke();
     }
 
-    ShotSession.State KeepNextId(State state)
+    State KeepNextId(State state)
     {
         // NextId only ever grows: going back in history keeps the larger counter so new elements
         // never reuse an id that a redo state may still hold.
@@ -385,8 +385,8 @@ public sealed class ShotSession
 
         // Order counts as changed when the count differs or the id sequence differs, even if the
         // same ids remain.
-        var ordered = before.Elements.Length != after.Elements.Length || !before.Elements.Select(e => e.Id).SequenceEqual(after.Elements.Select(e => e.Id));
-        return new ShotChange(before, after, changed, ordered, selectionChanged);
+        var orderChanged = before.Elements.Length != after.Elements.Length || !before.Elements.Select(e => e.Id).SequenceEqual(after.Elements.Select(e => e.Id));
+        return new ShotChange(before, after, changed, orderChanged, selectionChanged);
     }
 
     sealed record State(ShotScene Scene, ImmutableHashSet<string> Selection, ShotArea? Area);

@@ -180,10 +180,10 @@ public static class ShotAdjust
         {
             // Positive contrast scales the slope by up to 1 / 0.01 = 100 at contrast 1. The 0.01
             // floor keeps this from dividing by zero.
-            double l = contrast >= 0 ? 1 / Math.Max(0.01, 1 - contrast * 0.99) : 1 + contrast;
+            double slope = contrast >= 0 ? 1 / Math.Max(0.01, 1 - contrast * 0.99) : 1 + contrast;
             // The legacy path adds raw Brightness / 255 without clamping, so its output can leave
             // 0..1. ToByte clamps it when the table is built.
-            return (v - 0.5) * l + 0.5 + a.Brightness / 255.0;
+            return (v - 0.5) * slope + 0.5 + a.Brightness / 255.0;
         }
         // 밝기: 감마 곡선
         if (brightness != 0)

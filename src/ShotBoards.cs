@@ -477,13 +477,13 @@ public static class ShotBoards
             // Because the channels are premultiplied, adding (255 - alpha) to each one lays white
             // under the pixel; for example, alpha 0 with colour 0 becomes 255, which is pure
             // white.
-            uint w2 = 255 - a;                  // 흰 판을 깔 비율(premultiplied)
+            uint white = 255 - a;               // 흰 판을 깔 비율(premultiplied)
             // The result is always opaque, and each channel is capped at 255 so a colour value
             // that is already high cannot overflow into the next channel.
             pixels[i] = 0xFF000000u
-                | (uint)Math.Min(255, (p >> 16 & 0xff) + w2) << 16
-                | (uint)Math.Min(255, (p >> 8 & 0xff) + w2) << 8
-                | (uint)Math.Min(255, (p & 0xff) + w2);
+                | (uint)Math.Min(255, (p >> 16 & 0xff) + white) << 16
+                | (uint)Math.Min(255, (p >> 8 & 0xff) + white) << 8
+                | (uint)Math.Min(255, (p & 0xff) + white);
             any = true;
         }
         // Returns the caller's original image, not the converted one, so a fully opaque input is

@@ -33,14 +33,14 @@ public static class ShotEdits
             "image/png", width, height);
         (scene, var id) = AddImage(scene, kept,
             new Box(0, 0, width, height));
-        var kind = scene.Find(id)!;
+        var shape = scene.Find(id)!;
         // The base mask is in base pixels; the new shape's mask is stored as fractions of its box.
         // A point at (400, 150) on an 800 by 600 base becomes (0.5, 0.25).
         var mask = scene.BaseMask?.Select(ring => ring.Select(p =>
             new Vec2(p.X / width, p.Y / height)).ToArray()).ToArray();
         // The source file id is carried over only with an adjustment stack, since it names the
         // file the adjusted picture was baked from.
-        scene = Replace(scene, [kind with { Mask = mask,
+        scene = Replace(scene, [shape with { Mask = mask,
             Adjust = scene.BaseAdjust,
             SourceFileId = scene.BaseAdjust == null ? null
                 : scene.BaseSourceFileId }]);
@@ -97,12 +97,12 @@ public static class ShotEdits
     public static ShotScene Replace(ShotScene scene, IEnumerable<ShotElement> changed)
     {
         // ToDictionary throws on a duplicate id, so each changed element must appear once.
-        var top = changed.ToDictionary(e => e.Id);
-        if (top.Count == 0) return scene;
+        var byId = changed.ToDictionary(e => e.Id);
+        if (byId.Count == 0) return scene;
         var builder = scene.Elements.ToBuilder();
         var any = false;
         for (var i = 0; i < builder.Count; i++)
-            if (top.TryGetValue(builder[i].Id, out var next) && !next.SameExceptVersion(builder[i]))
+            if (byId.TryGetValue(builder[i].Id, out var next) && !next.SameExceptVersion(builder[i]))
             {
                 builder[i] = next;
                 any = true;
@@ -279,8 +279,8 @@ public static class ShotEdits
         var (next, copies) = Paste(scene, picked, offset);
         next = above == null ? next : MoveBefore(next, copies, above);
         // Layers whose members are all copied keep the new tag Paste gave them.
-        var carried = ShotLayers.Keys(scene);
-        var carriedGroups = carried.GroupBy(p => p.Value)
+        var layerKeys = ShotLayers.Keys(scene);
+        var carriedGroups = layerKeys.GroupBy(p => p.Value)
             .Where(g => g.All(p => chosen.Contains(p.Key)))
             .Select(g => g.Key).ToHashSet();
         var fixup = new List<ShotElement>();
@@ -290,7 +290,7 @@ public static class ShotEdits
         {
             // Insides carry no layer tag of their own; Paste gave them null.
             if (picked[i].ContainerId != null) continue;
-            var tag = carried[picked[i].Id];
+            var tag = layerKeys[picked[i].Id];
             // A layer copied whole keeps the fresh tag; a part copy is put back under the original
             // layer's tag.
             if (carriedGroups.Contains(tag)) continue;
@@ -379,7 +379,7 @@ public static class ShotEdits
             next = next with { GroupIds = [.. e.GroupIds.Select(g => groupMap[g])] };
             // A copy whose container was not copied loses its container instead of pointing into
             // the original.
-            next = next with { ContainerId = e.ContainerId != null && idMap.TryGetValue(e.ContainerId, out var g2) ? g2 : null };
+            next = next with { ContainerId = e.ContainerId != null && idMap.TryGetValue(e.ContainerId, out var newContainer) ? newContainer : null };
             // A seed of its own, and a fresh version.
             next = next with { Seed = e.Seed + 7919, Version = 1 };
             return ShotLayers.WithTag(next,

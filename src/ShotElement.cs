@@ -110,12 +110,12 @@ public sealed record ShotElement
         if (on == FixedWidth) return this;
         // Copies Extra so the original record's dictionary is never mutated; records share it by
         // reference through "with".
-        var e = Extra == null ? [] : new Dictionary<string, JsonElement>(Extra);
-        if (on) e[AutoResizeKey] = JsonSerializer.SerializeToElement(false);
-        else e.Remove(AutoResizeKey);
+        var extra = Extra == null ? [] : new Dictionary<string, JsonElement>(Extra);
+        if (on) extra[AutoResizeKey] = JsonSerializer.SerializeToElement(false);
+        else extra.Remove(AutoResizeKey);
         // An emptied dictionary becomes null so serialization writes no extension keys and
         // equality with a never-touched element is kept.
-        return this with { Extra = e.Count == 0 ? null : e };
+        return this with { Extra = extra.Count == 0 ? null : extra };
     }
     [JsonIgnore]
     public bool IsImage => Kind == ShotKind.Image;

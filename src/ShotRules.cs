@@ -150,15 +150,14 @@ public static class ShotRules
             {
                 problems.Add("필압 수가 점 수와 다르다 · " + element.Id);
             }
-            // The pattern also rejects zero and negatives; the upper bound reuses MaxStroke cast
-            // to int.
-            if (element.FontSize is not (> 0 and <= (int)MaxStroke))
+            // The pattern also rejects zero and negatives; the upper bound reuses MaxStroke.
+            if (element.FontSize is not (> 0 and <= MaxStroke))
             {
                 problems.Add("글자 크기가 범위 밖 · " + element.Id);
             }
-            if (element.StepStart is < 0 or > 9999)
+            if (element.StepStart is < 0 or > ShotElement.MaxStepNumber)
             {
-                problems.Add("딱지 번호가 0~" + 9999 + " 밖 · " + element.Id);
+                problems.Add("딱지 번호가 0~" + ShotElement.MaxStepNumber + " 밖 · " + element.Id);
             }
 
             var style = element.Style;
@@ -222,8 +221,8 @@ public static class ShotRules
         }
 
         // The !(>= 1) form rejects NaN widths as well as widths below one pixel.
-        if (scene.Crop is { } crop2 && (!Within(crop2.X) || !Within(crop2.Y) ||
-            !(crop2.Width >= 1) || !(crop2.Height >= 1) || !Within(crop2.Width) || !Within(crop2.Height)))
+        if (scene.Crop is { } sceneCrop && (!Within(sceneCrop.X) || !Within(sceneCrop.Y) ||
+            !(sceneCrop.Width >= 1) || !(sceneCrop.Height >= 1) || !Within(sceneCrop.Width) || !Within(sceneCrop.Height)))
         {
             problems.Add("자르기 영역이 1 보다 작거나 수가 아니다");
         }
@@ -231,13 +230,13 @@ public static class ShotRules
         {
             problems.Add("보드에 장면 자르기");
         }
-        else if (scene.Crop is { } crop3 && ShotScene.Beyond(crop3, scene.BaseWidth, scene.BaseHeight))
+        else if (scene.Crop is { } frame && ShotScene.Beyond(frame, scene.BaseWidth, scene.BaseHeight))
         {
-            if (!IsWhole(crop3))
+            if (!IsWhole(frame))
             {
                 problems.Add("바탕 밖 틀이 정수 픽셀이 아니다");
             }
-            else if (!scene.FrameFits(crop3))
+            else if (!scene.FrameFits(frame))
             {
                 problems.Add("틀이 너무 크다");
             }
@@ -255,7 +254,7 @@ public static class ShotRules
             }
         }
         // The limit is 1 GiB (1024^3 bytes) summed over all files.
-        if (ShotFiles.TotalBytes(scene.Files.Values) > 1024L * 1024L * 1024L)
+        if (ShotFiles.TotalBytes(scene.Files.Values) > ShotFiles.MaxTotalBytes)
         {
             problems.Add("파일 표가 1GB 를 넘는다");
         }
