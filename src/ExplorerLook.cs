@@ -13,7 +13,7 @@ public static class ExplorerLook
     ///     Keeps <see cref="ShotViewOptions.Info" /> to <c>none</c>, <c>simple</c> or <c>detail</c>, in any case on the way in;
     ///     anything else, null included, is <c>simple</c>, the default.
     /// </summary>
-    public sealed class Text : JsonConverter<string>
+    public sealed class InfoLevelConverter : JsonConverter<string>
     {
         static readonly string[] Levels = ["none", "simple", "detail"];
 

@@ -76,7 +76,7 @@ public sealed record ShotViewOptions
     }
 
     /// <summary><c>none</c>, <c>simple</c> or <c>detail</c>.</summary>
-    [JsonConverter(typeof(ExplorerLook.Text))]
+    [JsonConverter(typeof(ExplorerLook.InfoLevelConverter))]
     public string Info
     {
         get;
