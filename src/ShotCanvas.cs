@@ -194,7 +194,7 @@ public sealed class ShotCanvas : FrameworkElement
     public void ShowImagePreview(string? fileId, BitmapSource? image)
     {
         var session = _session; if (session is null) return;
-        var previous = _paint.Preview?.Item1;
+        var previous = _paint.Preview?.Id;
         // A preview needs both a file id and pixels; either missing clears it.
         _paint.Preview = fileId is null || image is null ? null : (fileId, image);
         foreach (var e in session.Scene.Elements)

@@ -29,13 +29,13 @@ public sealed partial class ShotEditor
         if (html.IndexOf("<li", StringComparison.OrdinalIgnoreCase) < 0) return items;
         var lists = new Stack<(bool Ordered, int Next)>();
         StringBuilder? capture = null;
-        var current = ("", 0);
+        var current = (Marker: "", Depth: 0);
         void Finish()
         {
             if (capture is null) return;
             var text = Spaces.Replace(CleanPastedText(WebUtility.HtmlDecode(capture.ToString())), " ").Trim();
             if (text.Length == 0) return;
-            items.Add(new(current.Item1, current.Item2, text));
+            items.Add(new(current.Marker, current.Depth, text));
             capture = null;
         }
         string? skip = null;
