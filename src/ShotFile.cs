@@ -59,7 +59,8 @@ public static class ShotFile
     /// </summary>
     private static ShotScene? Repair(ShotScene scene, List<string> problems)
     {
-        if (!scene.Elements.IsDefault && ShotRules.Check(scene).Count > 0)
+        var left = ShotRules.Check(scene);
+        if (!scene.Elements.IsDefault && left.Count > 0)
         {
             var files = scene.Files.Where(f => f.Key == f.Value.Id && ShotFiles.Problem(f.Value) is null).ToImmutableDictionary();
             // Each element is tried alone on the scene's base; labels are tried apart from their
@@ -73,8 +74,8 @@ public static class ShotFile
             if (files.Count < scene.Files.Count) problems.Add($"쓸 수 없는 그림 파일 {scene.Files.Count - files.Count}개를 뺐습니다");
             if (kept.Count < scene.Elements.Length) problems.Add($"읽을 수 없는 도형 {scene.Elements.Length - kept.Count}개를 뺐습니다");
             scene = scene with { Elements = [.. kept], Files = files };
+            left = ShotRules.Check(scene);
         }
-        var left = ShotRules.Check(scene);
         if (left.Count > 0)
         {
             problems.AddRange(left);
