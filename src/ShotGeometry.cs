@@ -292,10 +292,11 @@ public static class ShotGeometry
         var tolerance = Math.Max(e.Style.StrokeWidth / 2 + 0.1, slack);
         // An element already selected is hit anywhere inside its box.
         if (selected && box.Inflate(tolerance).Contains(p)) return true;
+        // A highlighter's hit area grows by half its ribbon's width.
+        var strokeReach = tolerance + (e.Kind == ShotKind.Highlighter ? e.Style.StrokeWidth / 2 : 0);
         // A cheap reject before the per-kind tests. Arrow heads extend past the box, so the reject
-        // box grows by the head length, and a highlighter's by the half width its hit area adds.
-        if (!box.Inflate(tolerance + (HasHeads(e) ? ArrowHeadLength(e) : 0)
-            + (e.Kind == ShotKind.Highlighter ? e.Style.StrokeWidth / 2 : 0)).Contains(p)) return false;
+        // box grows by the head length.
+        if (!box.Inflate(strokeReach + (HasHeads(e) ? ArrowHeadLength(e) : 0)).Contains(p)) return false;
         switch (e.Kind)
         {
             case ShotKind.Text or ShotKind.Mosaic or ShotKind.Step or ShotKind.Image:
@@ -312,8 +313,7 @@ public static class ShotGeometry
                 return DistanceToEllipse(p, box) <= tolerance;
             default:
                 var points = StrokePoints(e, rotated: false);
-                // A highlighter's hit area grows by half its ribbon's width.
-                if (DistanceToPolygon(p, points, closed: false) <= tolerance + (e.Kind == ShotKind.Highlighter ? e.Style.StrokeWidth / 2 : 0)) return true;
+                if (DistanceToPolygon(p, points, closed: false) <= strokeReach) return true;
                 // Only a closed, filled freehand or line shape counts its interior as hit.
                 return e.Style.Filled && IsClosed(e) && InsidePolygon(p, points);
         }
