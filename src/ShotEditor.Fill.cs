@@ -626,20 +626,24 @@ public sealed partial class ShotEditor
             return true;
         }
         var stack = new Stack<int>();
+        void Visit(int nx, int ny)
+        {
+            if (nx < 0 || ny < 0 || nx >= width || ny >= height) return;
+            var n = ny * width + nx;
+            if (mask[n] || !Near(n)) return;
+            mask[n] = true;
+            stack.Push(n);
+        }
         stack.Push(seedY * width + seedX);
         mask[seedY * width + seedX] = true;
         while (stack.Count > 0)
         {
             var p = stack.Pop();
             int x = p % width, y = p / width;
-            foreach (var (nx, ny) in new[] { (x - 1, y), (x + 1, y), (x, y - 1), (x, y + 1) })
-            {
-                if (nx < 0 || ny < 0 || nx >= width || ny >= height) continue;
-                var n = ny * width + nx;
-                if (mask[n] || !Near(n)) continue;
-                mask[n] = true;
-                stack.Push(n);
-            }
+            Visit(x - 1, y);
+            Visit(x + 1, y);
+            Visit(x, y - 1);
+            Visit(x, y + 1);
         }
         return mask;
     }
