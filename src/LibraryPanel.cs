@@ -443,9 +443,13 @@ public sealed class LibraryPanel : DockPanel
         }
         var folder = row.Node.FullPath;
         var done = await Task.Run(() => copy ? LibraryFiles.CopyInto(paths, folder) : LibraryFiles.MoveInto(paths, folder));
-        if (!copy) _state.Moved(done.Where(o => o.Error is null).Select(o => (o.From, o.To)).ToList());
-        if (!copy) foreach (var moved in done.Where(o => o.Error is null)) Follow(moved.From, moved.To);
-        if (!copy) Watch(boards.Where(b => !done.Any(o => o.Error is null && LibraryFiles.Inside(o.From, b))));
+        if (!copy)
+        {
+            var moved = done.Where(o => o.Error is null).ToList();
+            _state.Moved(moved.Select(o => (o.From, o.To)).ToList());
+            foreach (var o in moved) Follow(o.From, o.To);
+            Watch(boards.Where(b => !moved.Any(o => LibraryFiles.Inside(o.From, b))));
+        }
         var failed = done.Where(o => o.Error is not null).ToList();
         if (failed.Count > 0)
             _notice(Path.GetFileName(Path.TrimEndingDirectorySeparator(failed[0].From)) + " · " + failed[0].Error
